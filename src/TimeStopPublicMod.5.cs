@@ -646,6 +646,13 @@ public sealed partial class TimeStopPublicMod : MelonMod
         _lastPublicSpinTap = _lastPublicSpinLeftTap = -10f;
     }
 
+    /// <summary>
+    /// Counts one B tap on that hand's own sequence. True when the tap completes it.
+    /// </summary>
+    private bool RegisterPublicSpinTap(bool left) => left
+        ? SpinTapInput.Register(ref _publicSpinLeftTapCount, ref _lastPublicSpinLeftTap, Time.realtimeSinceStartup, PublicSpinTapWindow)
+        : SpinTapInput.Register(ref _publicSpinTapCount, ref _lastPublicSpinTap, Time.realtimeSinceStartup, PublicSpinTapWindow);
+
     private void ArmPublicSpin(bool left)
     {
         // Ignored while a spin is already active or the chosen hand is missing.

@@ -1,0 +1,48 @@
+namespace TimeStopPublic;
+
+/// <summary>
+/// What a TimeStopPublicData message asks for. It travels as one byte.
+/// </summary>
+public enum TimeStopPublicAction : byte
+{
+    StartArea,
+    StartTarget,
+    End,
+    Dodge,
+    CounterGhost,
+    SuperPunch,
+    CounterVanish,
+    SuperPunchGlow,
+    PrivateStopCue,
+    PrivateResumeCue,
+    SpinPlayerStart,
+    SpinPlayerUpdate,
+    SpinPlayerEnd,
+    DodgeAttackerClone,
+    OrbitPropDetach,
+    MassSpinTargetGlow,
+    MassSpinHandGlow,
+    PrivateAbilityCue,
+    PrivateAfterimage,
+    PrivatePlayerImpulse,
+    NaosuGlow,
+    HealHands,
+    HealProp,
+    HealPlayer,
+    StopState,
+    HealNpc,
+    PropControl,
+    PublicHealPlayer,
+    PublicHealHands,
+    PublicHealCue,
+    PublicHealStrike,
+    SpinGlow,
+    SpinStartCue,
+    SpinFlyingCue,
+    SpinHomingCue,
+    SpinImpactLift,
+    ReservedChildRequest,
+    ReservedChildPrepare,
+    ReservedChildStart,
+    ReservedChildDenied,
+}

@@ -1,0 +1,95 @@
+// Stand-in driver (MelonLoader's part and the game's frame loop): loads the mod, runs frames, unloads the level, quits.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BoneLib;
+using BoneLib.BoneMenu;
+using BoneLib.Notifications;
+using HarmonyLib;
+using LabFusion.Network;
+using MelonLoader;
+using UnityEngine;
+
+namespace StandIn
+{
+    public static class Game
+    {
+        private static Harmony _harmony;
+
+        public static MelonMod Mod { get; private set; }
+
+        /// <summary>Loads a mod assembly as MelonLoader does: its MelonInfo names the mod type, its Harmony patches are applied, then OnInitializeMelon runs.</summary>
+        public static MelonMod Load(Assembly assembly)
+        {
+            MelonInfoAttribute info = assembly.GetCustomAttribute<MelonInfoAttribute>()
+                ?? throw new InvalidOperationException(assembly.GetName().Name + " has no MelonInfo.");
+            _harmony = new Harmony(info.Name);
+            _harmony.PatchAll(assembly);
+            Mod = (MelonMod)Activator.CreateInstance(info.SystemType);
+            Mod.LoggerInstance = new MelonLogger.Instance(info.Name);
+            Mod.OnInitializeMelon();
+            return Mod;
+        }
+
+        /// <summary>One frame in the engine's order, with the clock advanced by the frame time.</summary>
+        public static void Frame(float deltaTime = 1f / 90f)
+        {
+            Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
+            Time.realtimeSinceStartup += deltaTime;
+            Time.time += deltaTime;
+            Time.frameCount++;
+            Mod?.OnUpdate();
+            Engine.RunUpdates();
+            MelonCoroutines.StepAll();
+            Mod?.OnFixedUpdate();
+            Mod?.OnLateUpdate();
+            Engine.ProcessDestroys();
+        }
+
+        public static void Run(float seconds, float deltaTime = 1f / 90f)
+        {
+            for (float elapsed = 0f; elapsed < seconds - 1e-4f; elapsed += deltaTime) Frame(deltaTime);
+        }
+
+        /// <summary>The level goes away: BoneLib's hook fires, then every object of the level is destroyed.</summary>
+        public static void UnloadLevel()
+        {
+            Hooking.LevelUnloaded();
+            Engine.UnloadScene();
+            Engine.ProcessDestroys();
+            Level.Clear();
+        }
+
+        /// <summary>The game closes: OnDeinitializeMelon runs, then the process's patches, hooks and coroutines end.</summary>
+        public static void Quit()
+        {
+            Mod?.OnDeinitializeMelon();
+            Engine.ProcessDestroys();
+            Hooking.Reset();
+            _harmony?.UnpatchAll(_harmony.Id);
+            _harmony = null;
+            Mod = null;
+            MelonCoroutines.Clear();
+            MelonPreferences.Reset();
+            Page.Reset();
+        }
+
+        /// <summary>A fresh start: the mod quit, the level and the network gone, the logs and outbox empty.</summary>
+        public static void Reset(bool deletePreferences = true)
+        {
+            if (Mod != null) Quit();
+            Network.Stop();
+            if (Level.Local != null) UnloadLevel();
+            Engine.UnloadScene();
+            Engine.ProcessDestroys();
+            MessageRelay.Outbox.Clear();
+            Notifier.Sent.Clear();
+            MelonLogger.Lines.Clear();
+            if (deletePreferences && File.Exists(MelonPreferences.FilePath)) File.Delete(MelonPreferences.FilePath);
+        }
+
+        /// <summary>The titles of the notifications sent so far.</summary>
+        public static string[] NotificationTitles() => Notifier.Sent.Select(n => n.Title?.Text).ToArray();
+    }
+}
