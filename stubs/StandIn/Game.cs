@@ -1,5 +1,6 @@
 // Stand-in driver (MelonLoader's part and the game's frame loop): loads the mod, runs frames, unloads the level, quits.
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -16,6 +17,7 @@ namespace StandIn
     public static class Game
     {
         private static Harmony _harmony;
+        private static Assembly _assembly;
 
         public static MelonMod Mod { get; private set; }
 
@@ -24,6 +26,7 @@ namespace StandIn
         {
             MelonInfoAttribute info = assembly.GetCustomAttribute<MelonInfoAttribute>()
                 ?? throw new InvalidOperationException(assembly.GetName().Name + " has no MelonInfo.");
+            _assembly = assembly;
             _harmony = new Harmony(info.Name);
             _harmony.PatchAll(assembly);
             Mod = (MelonMod)Activator.CreateInstance(info.SystemType);
@@ -70,9 +73,23 @@ namespace StandIn
             _harmony?.UnpatchAll(_harmony.Id);
             _harmony = null;
             Mod = null;
+            if (_assembly != null) ClearStatics(_assembly);
+            _assembly = null;
             MelonCoroutines.Clear();
             MelonPreferences.Reset();
             Page.Reset();
+        }
+
+        /// <summary>The process ends with the game, and the mod's static state with it: fields go back to their defaults and static collections are emptied.</summary>
+        private static void ClearStatics(Assembly assembly)
+        {
+            foreach (Type type in assembly.GetTypes().Where(t => !t.ContainsGenericParameters))
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (field.IsLiteral) continue;
+                    if (field.IsInitOnly) (field.GetValue(null) as IDictionary)?.Clear();
+                    else field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+                }
         }
 
         /// <summary>A fresh start: the mod quit, the level and the network gone, the logs and outbox empty.</summary>
