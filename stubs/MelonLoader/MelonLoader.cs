@@ -69,15 +69,26 @@ namespace MelonLoader
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class RegisterTypeInIl2Cpp : Attribute { }
 
-    /// <summary>Steps each coroutine once a frame; yield return null waits one frame.</summary>
+    /// <summary>Runs a coroutine at once up to its first yield, then steps it once a frame; yield return null waits one frame.</summary>
     public static class MelonCoroutines
     {
         private static readonly List<IEnumerator> Running = new List<IEnumerator>();
 
         public static object Start(IEnumerator routine)
         {
-            Running.Add(routine);
+            if (Step(routine)) Running.Add(routine);
             return routine;
+        }
+
+        /// <summary>One step; an exception ends the coroutine and is logged, as MelonLoader does.</summary>
+        private static bool Step(IEnumerator routine)
+        {
+            try { return routine.MoveNext(); }
+            catch (Exception exception)
+            {
+                new MelonLogger.Instance("MelonCoroutines").Error(exception.ToString());
+                return false;
+            }
         }
 
         public static void Stop(object routine) => Running.Remove(routine as IEnumerator);
@@ -85,12 +96,7 @@ namespace MelonLoader
         internal static void StepAll()
         {
             foreach (IEnumerator routine in Running.ToArray())
-            {
-                bool more;
-                try { more = routine.MoveNext(); }
-                catch { Running.Remove(routine); throw; }
-                if (!more) Running.Remove(routine);
-            }
+                if (!Step(routine)) Running.Remove(routine);
         }
 
         internal static void Clear() => Running.Clear();

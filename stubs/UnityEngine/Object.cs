@@ -170,11 +170,16 @@ namespace UnityEngine
         {
             if (Destroyed) return;
             if (activeInHierarchy) Engine.NotifyActivation(this, false);
-            foreach (Transform child in transform.Children.ToArray()) child.gameObject.DestroyNow();
-            foreach (Component component in Components) component.Destroyed = true;
+            MarkDestroyed();
             transform.SetParent(null, true);
+        }
+
+        private void MarkDestroyed()
+        {
             Destroyed = true;
+            foreach (Component component in Components) component.Destroyed = true;
             Engine.Objects.Remove(this);
+            foreach (Transform child in transform.Children) child.gameObject.MarkDestroyed();
         }
     }
 
