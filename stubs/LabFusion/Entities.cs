@@ -89,9 +89,10 @@ namespace LabFusion.Entities
     {
         public static readonly EntityIDManager IDManager = new EntityIDManager();
 
-        /// <summary>Asks the server for ownership; this process is the server, so the request is handled here.</summary>
+        /// <summary>Asks the server for ownership, unless the entity's owner is locked on this client; this process is the server, so the request is handled here.</summary>
         public static void TakeOwnership(NetworkEntity entity)
         {
+            if (entity.IsOwnerLocked) return;
             var request = new LabFusion.Network.EntityPlayerData { Entity = new NetworkEntityReference(entity), PlayerID = PlayerIDManager.LocalSmallID };
             LabFusion.Network.MessageRelay.RelayNative(request, LabFusion.Network.NativeMessageTag.EntityOwnershipRequest, LabFusion.Network.CommonMessageRoutes.ReliableToServer);
             new LabFusion.Network.EntityOwnershipRequestMessage().Handle(
@@ -160,10 +161,16 @@ namespace LabFusion.Entities
         public void Unfreeze() => MarrowEntity.GetComponent<Rigidbody>()?.WakeUp();
     }
 
+    /// <summary>The health a player's client reports for them: their rig's health.</summary>
     public sealed class RigHealthBar
     {
-        public float Health = 100f;
-        public float MaxHealth = 100f;
+        private readonly NetworkPlayer _player;
+
+        internal RigHealthBar(NetworkPlayer player) { _player = player; }
+
+        private Health RigHealth => _player.HasRig ? _player.RigRefs.RigManager.health : null;
+        public float Health => RigHealth != null ? RigHealth.curr_Health : 0f;
+        public float MaxHealth => RigHealth != null ? RigHealth.max_Health : 0f;
     }
 
     public sealed class NetworkPlayer : IEntityExtender
@@ -177,6 +184,7 @@ namespace LabFusion.Entities
             NetworkEntity = new NetworkEntity();
             NetworkEntity.SetOwner(playerId);
             NetworkEntity.ConnectExtender(this);
+            HealthBar = new RigHealthBar(this);
         }
 
         public PlayerID PlayerID { get; }
@@ -184,7 +192,7 @@ namespace LabFusion.Entities
         public LabFusion.Data.RigRefs RigRefs { get; }
         public bool HasRig => RigRefs?.RigManager != null;
         public bool IsHidden { get; set; }
-        public RigHealthBar HealthBar { get; } = new RigHealthBar();
+        public RigHealthBar HealthBar { get; }
     }
 
     public static class NetworkPlayerManager

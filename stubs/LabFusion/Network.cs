@@ -144,14 +144,14 @@ namespace LabFusion.Network
 
         public void Serialize(INetSerializer serializer)
         {
-            ushort id = Entity.ID;
+            ushort id = Entity?.ID ?? 0;
             serializer.SerializeValue(ref PlayerID);
             serializer.SerializeValue(ref id);
             Entity = new LabFusion.Entities.NetworkEntityReference(id);
         }
     }
 
-    /// <summary>The server's handling of a request for an entity's ownership: the requester becomes its owner.</summary>
+    /// <summary>The server's handling of a request for an entity's ownership: the requester becomes its owner (the owner lock is the requesting client's, checked before it asks).</summary>
     public sealed class EntityOwnershipRequestMessage : NativeMessageHandler
     {
         protected override void OnHandleMessage(ReceivedMessage received)
@@ -159,7 +159,7 @@ namespace LabFusion.Network
             EntityPlayerData data = received.ReadData<EntityPlayerData>();
             LabFusion.Entities.NetworkEntity entity = LabFusion.Entities.NetworkEntityManager.IDManager.RegisteredEntities.GetEntity(data.Entity.ID);
             LabFusion.Player.PlayerID player = LabFusion.Player.PlayerIDManager.GetPlayerID(data.PlayerID);
-            if (entity == null || player == null || entity.IsOwnerLocked) return;
+            if (entity == null || player == null) return;
             entity.SetOwner(player);
         }
     }

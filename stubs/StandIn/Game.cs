@@ -16,6 +16,7 @@ namespace StandIn
     public static class Game
     {
         private static Harmony _harmony;
+        private static Assembly _modAssembly;
 
         public static MelonMod Mod { get; private set; }
 
@@ -24,6 +25,7 @@ namespace StandIn
         {
             MelonInfoAttribute info = assembly.GetCustomAttribute<MelonInfoAttribute>()
                 ?? throw new InvalidOperationException(assembly.GetName().Name + " has no MelonInfo.");
+            _modAssembly = assembly;
             _harmony = new Harmony(info.Name);
             _harmony.PatchAll(assembly);
             Mod = (MelonMod)Activator.CreateInstance(info.SystemType);
@@ -61,7 +63,7 @@ namespace StandIn
             Level.Clear();
         }
 
-        /// <summary>The game closes: OnDeinitializeMelon runs, then the process's patches, hooks and coroutines end.</summary>
+        /// <summary>The game closes: OnDeinitializeMelon runs, then the process's patches, hooks, coroutines and the mod's static state end.</summary>
         public static void Quit()
         {
             Mod?.OnDeinitializeMelon();
@@ -73,6 +75,27 @@ namespace StandIn
             MelonCoroutines.Clear();
             MelonPreferences.Reset();
             Page.Reset();
+            ResetStatics(_modAssembly);
+            _modAssembly = null;
+        }
+
+        /// <summary>
+        /// What a new process gives the mod's assembly: its assignable static fields at their defaults,
+        /// as the mod declares them, and its static dictionaries empty.
+        /// </summary>
+        private static void ResetStatics(Assembly assembly)
+        {
+            if (assembly == null) return;
+            foreach (Type type in assembly.GetTypes())
+            {
+                if (type.ContainsGenericParameters) continue;
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (field.IsLiteral) continue;
+                    if (!field.IsInitOnly) field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+                    else if (field.GetValue(null) is System.Collections.IDictionary dictionary) dictionary.Clear();
+                }
+            }
         }
 
         /// <summary>A fresh start: the mod quit, the level and the network gone, the logs and outbox empty.</summary>
