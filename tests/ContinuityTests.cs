@@ -16,6 +16,14 @@ namespace TimeStopPublic.Tests
 
         private static NetworkEntity Prop(byte owner, Vector3 position) => Network.RegisterProp(Level.BuildProp("Crate", position), owner);
 
+        /// <summary>A prop of that player's, leased by them through PropControl.</summary>
+        private static NetworkEntity Leased(byte owner)
+        {
+            NetworkEntity entity = Prop(owner, Vector3.one);
+            Send(owner, TimeStopPublicAction.PropControl, entity.ID, 3f);
+            return entity;
+        }
+
         private static GameObject PropOf(NetworkEntity entity) => entity.GetExtender<NetworkProp>().MarrowEntity.gameObject;
 
         /// <summary>The server is up with the handler registered, and players 1 (the controller) and 2 have joined.</summary>
@@ -80,8 +88,7 @@ namespace TimeStopPublic.Tests
             Send(2, TimeStopPublicAction.PropControl, notOwned.ID, 3f);
             Assert.True(Granted(notOwned));
 
-            NetworkEntity renewed = Prop(1, Vector3.one);
-            Send(1, TimeStopPublicAction.PropControl, renewed.ID, 3f);
+            NetworkEntity renewed = Leased(1);
             Game.Run(2f);
             Send(1, TimeStopPublicAction.PropControl, renewed.ID, 3f);
             Send(2, TimeStopPublicAction.PropControl, renewed.ID, 0f);
@@ -90,14 +97,12 @@ namespace TimeStopPublic.Tests
             Game.Run(1.1f);
             Assert.True(Granted(renewed));
 
-            NetworkEntity changed = Prop(1, Vector3.one);
-            Send(1, TimeStopPublicAction.PropControl, changed.ID, 3f);
+            NetworkEntity changed = Leased(1);
             changed.SetOwner(LabFusion.Player.PlayerIDManager.GetPlayerID(0));
             Game.Frame();
             Assert.True(Granted(changed));
 
-            NetworkEntity left = Prop(1, Vector3.one);
-            Send(1, TimeStopPublicAction.PropControl, left.ID, 3f);
+            NetworkEntity left = Leased(1);
             Network.Leave(1);
             Assert.False(left.HasOwner);
             Assert.True(Granted(left));
@@ -158,8 +163,7 @@ namespace TimeStopPublic.Tests
         {
             Online();
             Rigidbody body = FrozenByStop();
-            NetworkEntity leased = Prop(2, Vector3.one);
-            Send(2, TimeStopPublicAction.PropControl, leased.ID, 3f);
+            NetworkEntity leased = Leased(2);
             Network.Leave(1);
             AssertMovingAgain(body);
             Network.Leave(2);
@@ -170,8 +174,7 @@ namespace TimeStopPublic.Tests
             Network.Join(1, Controller, new Vector3(0f, 0f, 5f));
             Game.Frame();
             body = FrozenByStop();
-            NetworkEntity locked = Prop(1, Vector3.one);
-            Send(1, TimeStopPublicAction.PropControl, locked.ID, 3f);
+            NetworkEntity locked = Leased(1);
             Assert.True(locked.IsOwnerLocked);
             Network.Disconnect();
             AssertMovingAgain(body);
@@ -183,8 +186,7 @@ namespace TimeStopPublic.Tests
         {
             Online();
             Rigidbody body = FrozenByStop();
-            NetworkEntity leased = Prop(1, Vector3.one);
-            Send(1, TimeStopPublicAction.PropControl, leased.ID, 3f);
+            NetworkEntity leased = Leased(1);
 
             Game.UnloadLevel();
             AssertMovingAgain(body);
