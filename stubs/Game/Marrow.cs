@@ -84,9 +84,10 @@ namespace Il2CppSLZ.Marrow
         public float GripForce;
         public Vector3 Velocity;
 
+        /// <summary>Presses or lets go of B between frames: a press is seen as "down" in the next frame only.</summary>
         public void SetBButton(bool held)
         {
-            if (held && !_bHeld) _bDownFrame = Time.frameCount;
+            if (held && !_bHeld) _bDownFrame = Time.frameCount + 1;
             _bHeld = held;
         }
 
