@@ -193,6 +193,14 @@ namespace StandIn
             return rocket.AddComponent<RigidbodyProjectile>();
         }
 
+        /// <summary>The player taps B on the controller: pressed for one frame, then let go.</summary>
+        public static void TapB(BaseController controller)
+        {
+            controller.SetBButton(true);
+            Game.Frame();
+            controller.SetBButton(false);
+        }
+
         /// <summary>A collision of the collider's object with another collider, as the physics engine reports it.</summary>
         public static void Collide(GameObject gameObject, Collider other) => gameObject.SendMessage("OnCollisionEnter", new Collision(other));
     }
