@@ -196,10 +196,12 @@ namespace Il2CppSLZ.Marrow.Interaction
 
 namespace Il2CppSLZ.Combat
 {
-    /// <summary>A rocket: BlowUp explodes it, which ends it.</summary>
+    /// <summary>A rocket: it blows up when it hits something, and BlowUp explodes it, which ends it.</summary>
     public class RigidbodyProjectile : MonoBehaviour
     {
         public bool blownUp;
+
+        private void OnCollisionEnter(Collision collision) => BlowUp();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void BlowUp()

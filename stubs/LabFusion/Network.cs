@@ -144,7 +144,7 @@ namespace LabFusion.Network
 
         public void Serialize(INetSerializer serializer)
         {
-            ushort id = Entity.ID;
+            ushort id = Entity?.ID ?? 0;
             serializer.SerializeValue(ref PlayerID);
             serializer.SerializeValue(ref id);
             Entity = new LabFusion.Entities.NetworkEntityReference(id);
