@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Il2CppSLZ.Combat;
 using Il2CppSLZ.Marrow;
 using LabFusion.Entities;
@@ -137,11 +136,10 @@ namespace TimeStopPublic.Tests
             Assert.False(LocalFrozen);
             Assert.Single(MelonLogger.Lines, line => line.Contains("[Warning] Ability packet rejected") && line.Contains("sender=2"));
 
-            var trusted = (HashSet<byte>)typeof(TimeStopPublicMod).GetField("_authenticatedControllerSenders", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Mod);
             Send(C, A.StartTarget, target: 0);
-            Assert.Contains(C, trusted);
+            Assert.True(LocalFrozen);
             Send(C, A.End, target: Everyone);
-            Assert.DoesNotContain(C, trusted);
+            Assert.False(LocalFrozen);
         }
 
         [Fact]
