@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using MelonLoader;
 using StandIn;
@@ -27,6 +28,25 @@ namespace TimeStopPublic.Tests
 
         protected static bool Logged(string text) => MelonLogger.Lines.Any(line => line.Contains(text));
 
-        public virtual void Dispose() => Game.Reset();
+        /// <summary>The mod's sound folder under the working folder; it goes away after each test.</summary>
+        protected static readonly string SoundFolder = Path.Combine(Directory.GetCurrentDirectory(), "TimeStopMod");
+
+        /// <summary>A one-channel 16-bit PCM WAV of the given length in the sound folder.</summary>
+        protected static void WriteWav(string fileName, int samples)
+        {
+            Directory.CreateDirectory(SoundFolder);
+            using var writer = new BinaryWriter(File.Create(Path.Combine(SoundFolder, fileName)));
+            writer.Write("RIFF"u8.ToArray()); writer.Write(36 + samples * 2); writer.Write("WAVE"u8.ToArray());
+            writer.Write("fmt "u8.ToArray()); writer.Write(16); writer.Write((short)1); writer.Write((short)1);
+            writer.Write(8000); writer.Write(16000); writer.Write((short)2); writer.Write((short)16);
+            writer.Write("data"u8.ToArray()); writer.Write(samples * 2);
+            for (int i = 0; i < samples; i++) writer.Write((short)(i * 37));
+        }
+
+        public virtual void Dispose()
+        {
+            if (Directory.Exists(SoundFolder)) Directory.Delete(SoundFolder, true);
+            Game.Reset();
+        }
     }
 }

@@ -12,14 +12,6 @@ namespace TimeStopPublic.Tests
 {
     public class StartTests : ModTest
     {
-        private static readonly string SoundFolder = Path.Combine(Directory.GetCurrentDirectory(), "TimeStopMod");
-
-        public override void Dispose()
-        {
-            if (Directory.Exists(SoundFolder)) Directory.Delete(SoundFolder, true);
-            base.Dispose();
-        }
-
         private static Page SpinPage() => Page.Root.Elements.OfType<Page>().Single(p => p.ElementName == "Spin");
 
         private static T Element<T>(string name) where T : Element => SpinPage().Elements.OfType<T>().Single(e => e.ElementName == name);
@@ -28,18 +20,6 @@ namespace TimeStopPublic.Tests
         {
             Game.Quit();
             Game.Load(typeof(TimeStopPublicMod).Assembly);
-        }
-
-        /// <summary>A one-channel 16-bit PCM WAV of the given length.</summary>
-        private static void WriteWav(string fileName, int samples)
-        {
-            Directory.CreateDirectory(SoundFolder);
-            using var writer = new BinaryWriter(File.Create(Path.Combine(SoundFolder, fileName)));
-            writer.Write("RIFF"u8.ToArray()); writer.Write(36 + samples * 2); writer.Write("WAVE"u8.ToArray());
-            writer.Write("fmt "u8.ToArray()); writer.Write(16); writer.Write((short)1); writer.Write((short)1);
-            writer.Write(8000); writer.Write(16000); writer.Write((short)2); writer.Write((short)16);
-            writer.Write("data"u8.ToArray()); writer.Write(samples * 2);
-            for (int i = 0; i < samples; i++) writer.Write((short)(i * 37));
         }
 
         [Fact]
