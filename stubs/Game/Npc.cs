@@ -67,6 +67,7 @@ namespace Il2CppSLZ.Marrow.PuppetMasta
         public bool isDead => state == State.Dead;
         public bool isAlive => state == State.Alive;
 
+        public void Kill() => state = State.Dead;
         public void Resurrect() => state = State.Alive;
     }
 

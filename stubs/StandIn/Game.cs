@@ -92,13 +92,14 @@ namespace StandIn
                 }
         }
 
-        /// <summary>A fresh start: the mod quit, the level and the network gone, the logs and outbox empty.</summary>
+        /// <summary>A fresh start: the mod quit, the level, the network and the warehouse's crates gone, the logs and outbox empty.</summary>
         public static void Reset(bool deletePreferences = true)
         {
             if (Mod != null) Quit();
             Network.Stop();
             if (Level.Local != null) UnloadLevel();
             Engine.UnloadScene();
+            Warehouse.Clear();
             Engine.ProcessDestroys();
             MessageRelay.Outbox.Clear();
             Notifier.Sent.Clear();

@@ -173,6 +173,29 @@ namespace StandIn
             return npc;
         }
 
+        /// <summary>The NPC dies as the game has it: its health at zero, its brain dead with its navigation stopped, its puppet killed and its animator off.</summary>
+        public static void Kill(Npc npc)
+        {
+            if (npc.Brain.behaviour != null)
+            {
+                npc.Brain.behaviour.health.cur_hp = 0f;
+                npc.Brain.behaviour._isNavAgentStopped = true;
+            }
+            if (npc.EnemyHealth != null)
+            {
+                npc.EnemyHealth.cur_Health = 0f;
+                npc.EnemyHealth.alive = false;
+            }
+            if (npc.PlainHealth != null)
+            {
+                npc.PlainHealth.curr_Health = 0f;
+                npc.PlainHealth.alive = false;
+            }
+            npc.Brain.isDead = true;
+            npc.Puppet.Kill();
+            npc.Animator.enabled = false;
+        }
+
         /// <summary>A bullet flying along the direction.</summary>
         public static Projectile BuildBullet(Vector3 position, Vector3 direction, float speed)
         {
