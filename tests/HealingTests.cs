@@ -141,7 +141,7 @@ namespace TimeStopPublic.Tests
                 Send(Healer, PublicHealCue);
                 AudioSource sound = Assert.Single(Object.FindObjectsOfType<AudioSource>(), s => s.name == "Healing Sound");
                 Assert.True(sound.transform.position == healer.RightHand.transform.position);
-                Game.Run(1.8f);
+                Game.Run(1.85f);
             }
 
             // A touch heal needs one of the healer's hands at the local rig.

@@ -98,9 +98,8 @@ namespace StandIn
             if (Mod != null) Quit();
             Network.Stop();
             if (Level.Local != null) UnloadLevel();
-            Engine.UnloadScene();
             Warehouse.Clear();
-            Engine.ProcessDestroys();
+            Engine.Restart();
             MessageRelay.Outbox.Clear();
             Notifier.Sent.Clear();
             MelonLogger.Lines.Clear();

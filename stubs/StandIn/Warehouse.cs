@@ -28,10 +28,6 @@ namespace StandIn
         }
 
         /// <summary>Empties the warehouse, as a fresh start of the game finds it before any crate is added.</summary>
-        internal static void Clear()
-        {
-            foreach (GameObject prefab in Spawnable.Prefabs.Values) Object.Destroy(prefab);
-            Spawnable.Prefabs.Clear();
-        }
+        internal static void Clear() => Spawnable.Prefabs.Clear();
     }
 }
