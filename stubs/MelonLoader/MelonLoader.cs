@@ -46,23 +46,16 @@ namespace MelonLoader
         {
             SystemType = type;
             Name = name;
-            Version = version;
-            Author = author;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class MelonGameAttribute : Attribute
     {
-        public MelonGameAttribute(string developer = null, string name = null) { Developer = developer; Name = name; }
-
-        public string Developer { get; }
-        public string Name { get; }
+        public MelonGameAttribute(string developer = null, string name = null) { }
     }
 
     /// <summary>Marks a MonoBehaviour that MelonLoader registers with IL2CPP so it can be added to objects.</summary>

@@ -99,7 +99,6 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; protected set; }
-        public string Description { get; protected set; }
         internal abstract string ToStoredText();
     }
 
@@ -108,12 +107,10 @@ namespace MelonLoader
         internal MelonPreferences_Entry(string identifier, T defaultValue, string description)
         {
             Identifier = identifier;
-            Description = description;
-            Value = DefaultValue = defaultValue;
+            Value = defaultValue;
         }
 
         public T Value { get; set; }
-        public T DefaultValue { get; }
 
         internal override string ToStoredText() => Convert.ToString(Value, CultureInfo.InvariantCulture).ToLowerInvariant();
     }

@@ -40,7 +40,6 @@ namespace StandIn
         {
             Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
             Time.realtimeSinceStartup += deltaTime;
-            Time.time += deltaTime;
             Time.frameCount++;
             Mod?.OnUpdate();
             Engine.RunUpdates();

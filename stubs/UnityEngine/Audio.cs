@@ -18,12 +18,6 @@ namespace UnityEngine
             System.Array.Copy(data, 0, _data, offsetSamples * channels, System.Math.Min(data.Length, _data.Length - offsetSamples * channels));
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            System.Array.Copy(_data, offsetSamples * channels, data, 0, System.Math.Min(data.Length, _data.Length - offsetSamples * channels));
-            return true;
-        }
     }
 
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }

@@ -123,12 +123,6 @@ namespace UnityEngine
             float t = MathF.Sqrt(1f + f.z - r.x - u.y) * 2f;
             return new Quaternion((f.x + r.z) / t, (f.y + u.z) / t, 0.25f * t, (r.y - u.x) / t);
         }
-
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float dot = MathF.Min(1f, MathF.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w));
-            return 2f * MathF.Acos(dot) * Mathf.Rad2Deg;
-        }
     }
 
     public struct Color
@@ -155,7 +149,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float Deg2Rad = MathF.PI / 180f;
-        public const float Rad2Deg = 180f / MathF.PI;
 
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
@@ -174,7 +167,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float realtimeSinceStartup { get; internal set; }
-        public static float time { get; internal set; }
         public static int frameCount { get; internal set; }
         public static float deltaTime { get; internal set; } = 1f / 90f;
         public static float unscaledDeltaTime { get; internal set; } = 1f / 90f;

@@ -24,10 +24,8 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public float drag { get; set; }
-        public float mass { get; set; } = 1f;
         public float maxAngularVelocity { get; set; } = 7f;
         public RigidbodyConstraints constraints { get; set; }
-        public bool IsSleeping { get; private set; }
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -35,8 +33,7 @@ namespace UnityEngine
 
         public void MovePosition(Vector3 target) => position = target;
         public void MoveRotation(Quaternion target) => rotation = target;
-        public void WakeUp() => IsSleeping = false;
-        public void Sleep() => IsSleeping = true;
+        public void WakeUp() { }
     }
 
     /// <summary>A box of the given size around its transform.</summary>

@@ -17,14 +17,14 @@ namespace UnityEngine
         private static readonly string[] CommonProperties = { "_Color", "_BaseColor", "_EmissionColor", "_Surface", "_SrcBlend", "_DstBlend", "_ZWrite" };
         private readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>();
         private readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
-        public readonly HashSet<string> Keywords = new HashSet<string>();
+        private readonly HashSet<string> _keywords = new HashSet<string>();
 
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
         public Material(Material source) : this(source.shader)
         {
             foreach (var pair in source._colors) _colors[pair.Key] = pair.Value;
             foreach (var pair in source._floats) _floats[pair.Key] = pair.Value;
-            Keywords.UnionWith(source.Keywords);
+            _keywords.UnionWith(source._keywords);
             renderQueue = source.renderQueue;
         }
 
@@ -36,8 +36,7 @@ namespace UnityEngine
         public void SetColor(string property, Color value) => _colors[property] = value;
         public Color GetColor(string property) => _colors.TryGetValue(property, out Color value) ? value : Color.white;
         public void SetFloat(string property, float value) => _floats[property] = value;
-        public float GetFloat(string property) => _floats.TryGetValue(property, out float value) ? value : 0f;
-        public void EnableKeyword(string keyword) => Keywords.Add(keyword);
+        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
     }
 
     public sealed class MaterialPropertyBlock
@@ -46,8 +45,6 @@ namespace UnityEngine
 
         public void SetColor(string name, Color value) => Colors[name] = value;
         public Color GetColor(string name) => Colors.TryGetValue(name, out Color value) ? value : default;
-        public bool HasColor(string name) => Colors.ContainsKey(name);
-        public void Clear() => Colors.Clear();
     }
 
     public sealed class Mesh : Object
