@@ -92,11 +92,7 @@ namespace LabFusion.Entities
         /// <summary>Asks the server for ownership, unless the entity's owner is locked on this client; this process is the server, so the request is handled here.</summary>
         public static void TakeOwnership(NetworkEntity entity)
         {
-            if (entity.IsOwnerLocked) return;
-            var request = new LabFusion.Network.EntityPlayerData { Entity = new NetworkEntityReference(entity), PlayerID = PlayerIDManager.LocalSmallID };
-            LabFusion.Network.MessageRelay.RelayNative(request, LabFusion.Network.NativeMessageTag.EntityOwnershipRequest, LabFusion.Network.CommonMessageRoutes.ReliableToServer);
-            new LabFusion.Network.EntityOwnershipRequestMessage().Handle(
-                new LabFusion.Network.ReceivedMessage(PlayerIDManager.LocalSmallID, NetSerializer.Write(request)));
+            if (!entity.IsOwnerLocked) LabFusion.Network.EntityOwnershipRequestMessage.Receive(PlayerIDManager.LocalSmallID, entity);
         }
 
         /// <summary>Gives the entity an ID and records it as registered.</summary>

@@ -85,10 +85,9 @@ namespace LabFusion.Network
     {
         public static readonly MessageRoute ReliableToOtherClients = new MessageRoute("ReliableToOtherClients", true);
         public static readonly MessageRoute UnreliableToOtherClients = new MessageRoute("UnreliableToOtherClients", false);
-        public static readonly MessageRoute ReliableToServer = new MessageRoute("ReliableToServer", true);
     }
 
-    public enum NativeMessageTag : byte { EntityPoseUpdate = 1, EntityOwnershipRequest = 2, ObjectDetach = 3, SpawnResponse = 4, DespawnResponse = 5 }
+    public enum NativeMessageTag : byte { EntityPoseUpdate = 1, ObjectDetach = 3, SpawnResponse = 4, DespawnResponse = 5 }
 
     /// <summary>A message this client sent: the other clients are not in this process, so it stays here.</summary>
     public sealed class RelayedMessage
@@ -154,6 +153,13 @@ namespace LabFusion.Network
     /// <summary>The server's handling of a request for an entity's ownership: the requester becomes its owner (the owner lock is the requesting client's, checked before it asks).</summary>
     public sealed class EntityOwnershipRequestMessage : NativeMessageHandler
     {
+        /// <summary>The server receives a player's request for the entity.</summary>
+        internal static void Receive(byte requester, LabFusion.Entities.NetworkEntity entity)
+        {
+            var request = new EntityPlayerData { Entity = new LabFusion.Entities.NetworkEntityReference(entity), PlayerID = requester };
+            new EntityOwnershipRequestMessage().Handle(new ReceivedMessage(requester, NetSerializer.Write(request)));
+        }
+
         protected override void OnHandleMessage(ReceivedMessage received)
         {
             EntityPlayerData data = received.ReadData<EntityPlayerData>();

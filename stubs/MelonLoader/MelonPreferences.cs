@@ -20,38 +20,31 @@ namespace MelonLoader
             return category;
         }
 
-        /// <summary>The stored text of one entry, "[Category]" section then "Key = value" lines.</summary>
+        /// <summary>The stored text of one entry, or null.</summary>
         internal static string ReadStored(string category, string key)
+            => ReadFile().TryGetValue(category, out var entries) && entries.TryGetValue(key, out string value) ? value : null;
+
+        /// <summary>The file's "[Category]" sections with their "Key = value" lines.</summary>
+        private static Dictionary<string, Dictionary<string, string>> ReadFile()
         {
-            if (!File.Exists(FilePath)) return null;
-            string section = null;
+            var sections = new Dictionary<string, Dictionary<string, string>>();
+            if (!File.Exists(FilePath)) return sections;
+            string current = null;
             foreach (string raw in File.ReadAllLines(FilePath))
             {
                 string line = raw.Trim();
-                if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
-                else if (section == category && line.Contains('='))
-                {
-                    int split = line.IndexOf('=');
-                    if (line.Substring(0, split).Trim() == key) return line.Substring(split + 1).Trim();
-                }
+                int split = line.IndexOf('=');
+                if (line.StartsWith("[") && line.EndsWith("]")) sections.TryAdd(current = line.Substring(1, line.Length - 2), new Dictionary<string, string>());
+                else if (current != null && split > 0) sections[current][line.Substring(0, split).Trim()] = line.Substring(split + 1).Trim();
             }
-            return null;
+            return sections;
         }
 
         internal static void Save()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-            var sections = new Dictionary<string, Dictionary<string, string>>();
-            string current = null;
             // Sections and entries that were not created in this run are kept as they are.
-            if (File.Exists(FilePath))
-                foreach (string raw in File.ReadAllLines(FilePath))
-                {
-                    string line = raw.Trim();
-                    if (line.StartsWith("[") && line.EndsWith("]")) sections.TryAdd(current = line.Substring(1, line.Length - 2), new Dictionary<string, string>());
-                    else if (current != null && line.Contains('='))
-                        sections[current][line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
-                }
+            var sections = ReadFile();
             foreach (MelonPreferences_Category category in Categories)
             {
                 sections.TryAdd(category.Identifier, new Dictionary<string, string>());

@@ -102,10 +102,7 @@ namespace StandIn
 
         /// <summary>Another player asks the server for an entity's ownership.</summary>
         public static void RequestOwnership(byte requester, NetworkEntity entity)
-        {
-            var request = new EntityPlayerData { Entity = new NetworkEntityReference(entity), PlayerID = requester };
-            new EntityOwnershipRequestMessage().Handle(new ReceivedMessage(requester, NetSerializer.Write(request)));
-        }
+            => EntityOwnershipRequestMessage.Receive(requester, entity);
 
         /// <summary>The module messages of that handler type this client sent, read back as T.</summary>
         public static T[] Sent<T>(Type handlerType) where T : INetSerializable, new()
