@@ -63,7 +63,7 @@ namespace StandIn
             Level.Clear();
         }
 
-        /// <summary>The game closes: OnDeinitializeMelon runs, then the process's patches, hooks and coroutines end.</summary>
+        /// <summary>The game closes: OnDeinitializeMelon runs, then the process's patches, hooks, coroutines and the mod's static state end.</summary>
         public static void Quit()
         {
             Mod?.OnDeinitializeMelon();
@@ -91,8 +91,8 @@ namespace StandIn
                 }
         }
 
-        /// <summary>A fresh start: the mod quit, the level, the network and the warehouse's crates gone, the logs and outbox empty.</summary>
-        public static void Reset(bool deletePreferences = true)
+        /// <summary>A fresh start: the mod quit, the level, the network, the warehouse's crates and every object gone, the clock at zero, the logs, outbox and stored preferences empty.</summary>
+        public static void Reset()
         {
             if (Mod != null) Quit();
             Network.Stop();
@@ -102,7 +102,7 @@ namespace StandIn
             MessageRelay.Outbox.Clear();
             Notifier.Sent.Clear();
             MelonLogger.Lines.Clear();
-            if (deletePreferences && File.Exists(MelonPreferences.FilePath)) File.Delete(MelonPreferences.FilePath);
+            if (File.Exists(MelonPreferences.FilePath)) File.Delete(MelonPreferences.FilePath);
         }
 
         /// <summary>The titles of the notifications sent so far.</summary>
