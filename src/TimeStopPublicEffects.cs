@@ -65,6 +65,8 @@ namespace TimeStopPublic
         private const float FlashDuration = 0.2f;
         private readonly List<Renderer> _renderers = new List<Renderer>();
         private readonly List<MaterialPropertyBlock> _originals = new List<MaterialPropertyBlock>();
+        // Each lit renderer's block from before any flash, so that a flash over another's white keeps the real one.
+        private static readonly Dictionary<Renderer, MaterialPropertyBlock> Unlit = new Dictionary<Renderer, MaterialPropertyBlock>();
         private float _endsAt;
 
         public RemoteDodgeFlash(IntPtr pointer) : base(pointer) { }
@@ -76,8 +78,12 @@ namespace TimeStopPublic
             foreach (Renderer renderer in renderers)
             {
                 // The original block is kept at the same index as its renderer, as the glows do.
-                var original = new MaterialPropertyBlock();
-                renderer.GetPropertyBlock(original);
+                if (!Unlit.TryGetValue(renderer, out MaterialPropertyBlock original))
+                {
+                    original = new MaterialPropertyBlock();
+                    renderer.GetPropertyBlock(original);
+                    Unlit[renderer] = original;
+                }
                 _renderers.Add(renderer);
                 _originals.Add(original);
                 var block = new MaterialPropertyBlock();
@@ -100,6 +106,8 @@ namespace TimeStopPublic
             // Restoring here also covers an early destroy, for example on level unload.
             for (int i = 0; i < _renderers.Count; i++)
             {
+                if (Unlit.TryGetValue(_renderers[i], out MaterialPropertyBlock kept) && kept == _originals[i])
+                    Unlit.Remove(_renderers[i]);
                 if (_renderers[i] != null)
                     _renderers[i].SetPropertyBlock(_originals[i]);
             }

@@ -146,6 +146,9 @@ namespace TimeStopPublic.Tests
         public void DodgeFlashesTheSenderSoundsAtItsHeadAndFreezesTheTargetBriefly()
         {
             Wav("dodge.wav");
+            var own = new MaterialPropertyBlock();
+            own.SetColor("_Color", Color.red);
+            _c.Body.SetPropertyBlock(own);
             Send(C, A.Dodge, duration: 0f, target: 0);
             Game.Frame();
             Assert.Equal(new Color(4f, 4f, 4f, 1f), Emission(_c.Body));
@@ -154,6 +157,16 @@ namespace TimeStopPublic.Tests
             Game.Run(0.2f);
             Assert.False(LocalFrozen);
             Assert.Equal(default, Emission(_c.Body));
+
+            // A second flash lit over the first's white still ends with the renderer's own block.
+            Send(C, A.Dodge, duration: 0f, target: 0);
+            Game.Run(0.1f);
+            Send(C, A.Dodge, duration: 0f, target: 0);
+            Game.Run(0.3f);
+            var block = new MaterialPropertyBlock();
+            _c.Body.GetPropertyBlock(block);
+            Assert.Equal(default, block.GetColor("_EmissionColor"));
+            Assert.Equal(Color.red, block.GetColor("_Color"));
         }
 
         [Fact]
