@@ -17,8 +17,8 @@ public sealed class TimeStopPublicData : INetSerializable
     public byte TargetPlayer;
     public byte Initiator;
 
-    // The action, target and initiator bytes, then six floats: three for Center and one each for
-    // Radius, Duration and MoveDuration.
+    // The action byte, six floats (three for Center and one each for Radius, Duration and
+    // MoveDuration), then the target and initiator bytes.
     public int? GetSize() => sizeof(byte) * 3 + sizeof(float) * 6;
 
     /// <summary>

@@ -9,8 +9,6 @@ namespace TimeStopPublic.Tests
 {
     public class ContinuityTests : ModTest
     {
-        private const ulong Controller = 76561197974397983UL;
-
         private static void Send(byte sender, TimeStopPublicAction action, float radius = 0f, float duration = 0f, Vector3 center = default)
             => Assert.True(Network.Deliver(typeof(TimeStopPublicMessage), sender, new TimeStopPublicData { Action = action, Radius = radius, Duration = duration, Center = center, TargetPlayer = 255 }));
 
@@ -31,7 +29,7 @@ namespace TimeStopPublic.Tests
         {
             Network.StartServer();
             Game.Frame();
-            Network.Join(1, Controller, new Vector3(0f, 0f, 5f));
+            Network.Join(1, ControllerPlatform, new Vector3(0f, 0f, 5f));
             Network.Join(2, 30, new Vector3(0f, 0f, -5f));
         }
 
@@ -171,7 +169,7 @@ namespace TimeStopPublic.Tests
 
             Network.Disconnect();
             Network.StartServer();
-            Network.Join(1, Controller, new Vector3(0f, 0f, 5f));
+            Network.Join(1, ControllerPlatform, new Vector3(0f, 0f, 5f));
             Game.Frame();
             body = FrozenByStop();
             NetworkEntity locked = Leased(1);

@@ -13,8 +13,6 @@ namespace TimeStopPublic.Tests
 {
     public class HealingTests : ModTest
     {
-        // TimeStopPublicMod.TrustedControllerPlatformId.
-        private const ulong ControllerPlatform = 76561197974397983UL;
         private const byte Controller = 1, Healer = 2;
         /// <summary>A server with the local player as 0 and the controller as 1, the handler registered by a frame.</summary>
         private static Rig JoinController()
@@ -27,10 +25,10 @@ namespace TimeStopPublic.Tests
 
         private static void Send(byte sender, TimeStopPublicAction action, float radius = 0f, float duration = 0f,
             float moveDuration = 0f, byte target = 0, Vector3 center = default)
-            => Network.Deliver(typeof(TimeStopPublicMessage), sender, new TimeStopPublicData
+            => Assert.True(Network.Deliver(typeof(TimeStopPublicMessage), sender, new TimeStopPublicData
             {
                 Action = action, Radius = radius, Duration = duration, MoveDuration = moveDuration, TargetPlayer = target, Center = center
-            });
+            }));
 
         /// <summary>An area stop from the controller far from everything in the level, running until its End.</summary>
         private static void StartFarStop() => Send(Controller, StartArea, radius: 1f, target: 255, center: new Vector3(60f, 0f, 60f));

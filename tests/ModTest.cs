@@ -17,6 +17,9 @@ namespace TimeStopPublic.Tests
     {
         protected readonly Rig Local;
 
+        /// <summary>The trusted controller's platform ID, TimeStopPublicMod.TrustedControllerPlatformId.</summary>
+        protected const ulong ControllerPlatform = 76561197974397983UL;
+
         protected ModTest()
         {
             Game.Reset();

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Il2CppSLZ.Combat;
 using Il2CppSLZ.Marrow;
@@ -17,9 +16,7 @@ namespace TimeStopPublic.Tests
     /// <summary>What the trusted controller's abilities do on this client when its messages arrive through LabFusion.</summary>
     public class RemoteStopTests : ModTest
     {
-        private const ulong ControllerPlatform = 76561197974397983UL;
         private const byte C = 1, Everyone = 255;
-        private static readonly string Sounds = Path.Combine(Directory.GetCurrentDirectory(), "TimeStopMod");
         private readonly Rig _c;
 
         public RemoteStopTests()
@@ -27,12 +24,6 @@ namespace TimeStopPublic.Tests
             Network.StartServer();
             _c = Network.Join(C, ControllerPlatform, V(2f, 0f, 0f));
             Game.Frame();
-        }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            if (Directory.Exists(Sounds)) Directory.Delete(Sounds, true);
         }
 
         private static void Send(byte sender, A action, Vector3 center = default, float radius = 0f, float duration = 0f, float move = 0f, byte target = 0)
@@ -55,18 +46,6 @@ namespace TimeStopPublic.Tests
             return block.GetColor("_EmissionColor");
         }
 
-        /// <summary>Silent 16-bit mono PCM WAV files in the TimeStopMod folder under the working folder.</summary>
-        private static void Wav(params string[] files)
-        {
-            Directory.CreateDirectory(Sounds);
-            foreach (string file in files)
-            {
-                using var writer = new BinaryWriter(File.Create(Path.Combine(Sounds, file)));
-                writer.Write("RIFF"u8); writer.Write(36 + 400); writer.Write("WAVEfmt "u8); writer.Write(16);
-                writer.Write((short)1); writer.Write((short)1); writer.Write(8000); writer.Write(16000);
-                writer.Write((short)2); writer.Write((short)16); writer.Write("data"u8); writer.Write(400); writer.Write(new byte[400]);
-            }
-        }
 
         [Fact]
         public void AreaStopFreezesEverythingInReachUntilEnd()
@@ -145,7 +124,7 @@ namespace TimeStopPublic.Tests
         [Fact]
         public void DodgeFlashesTheSenderSoundsAtItsHeadAndFreezesTheTargetBriefly()
         {
-            Wav("dodge.wav");
+            WriteWav("dodge.wav", 200);
             var own = new MaterialPropertyBlock();
             own.SetColor("_Color", Color.red);
             _c.Body.SetPropertyBlock(own);
@@ -232,7 +211,8 @@ namespace TimeStopPublic.Tests
         [Fact]
         public void CuesAndVisualsFromTheControllerPlayAndShow()
         {
-            Wav("mytime.wav", "zero.wav", "toki wa ugukidas.wav", "Healing.wav", "heal.wav", "counter.wav", "dash.wav", "start_spin.wav", "flying.wav", "modore.wav");
+            foreach (string file in new[] { "mytime.wav", "zero.wav", "toki wa ugukidas.wav", "Healing.wav", "heal.wav", "counter.wav", "dash.wav", "start_spin.wav", "flying.wav", "modore.wav" })
+                WriteWav(file, 200);
             AudioClip voidClip = AudioClip.Create("Void Energy Impact", 800, 1, 8000, false);
             Vector3 at = V(0f, 1f, 5f);
             Rigidbody crate = Prop(at);

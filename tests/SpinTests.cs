@@ -14,8 +14,6 @@ namespace TimeStopPublic.Tests
 {
     public class SpinTests : ModTest
     {
-        private const ulong ControllerPlatformId = 76561197974397983UL;
-
         private static int Count(string title) => Game.NotificationTitles().Count(t => t == title);
 
         private static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, $"expected {expected}, got {actual}");
@@ -167,7 +165,7 @@ namespace TimeStopPublic.Tests
         {
             Network.StartServer();
             Rig other = Network.Join(1, 2, new Vector3(0f, 0f, 5f));
-            Network.Join(2, ControllerPlatformId, new Vector3(-5f, 0f, 0f));
+            Network.Join(2, ControllerPlatform, new Vector3(-5f, 0f, 0f));
             Npc npc = Level.BuildNpc(new Vector3(0f, 0f, 3f));
             GameObject crate = PropAtHand(), ball = PropAtHand("Ball");
             Spin(crate);
@@ -205,7 +203,7 @@ namespace TimeStopPublic.Tests
             Assert.Equal("Hold a prop or NPC with left Grab", Notifier.Sent.Last().Message.Text);
 
             Network.StartServer();
-            Network.Join(1, ControllerPlatformId, new Vector3(50f, 0f, 0f));
+            Network.Join(1, ControllerPlatform, new Vector3(50f, 0f, 0f));
             Game.Run(1f);
             Deliver(1, new TimeStopPublicData { Action = TimeStopPublicAction.StartArea, Center = new Vector3(50f, 0f, 0f), Radius = 1f, TargetPlayer = byte.MaxValue });
             Taps(Local.RightController, 4);

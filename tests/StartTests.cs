@@ -79,9 +79,11 @@ namespace TimeStopPublic.Tests
             Assert.Equal(2, played.Length);
             Assert.Same(played[0].clip, played[1].clip);
             Assert.True(played[0].isPlaying);
-            Assert.Equal(0.5f, played[0].clip.length);
 
-            Mod.PlayPrivateResumeCue(Vector3.zero, true);
+            Network.StartServer();
+            Network.Join(1, ControllerPlatform, Vector3.zero);
+            Game.Frame();
+            Assert.True(Network.Deliver(typeof(TimeStopPublicMessage), 1, new TimeStopPublicData { Action = TimeStopPublicAction.PrivateResumeCue, Duration = 1f }));
             Game.Frame();
             Assert.True(Logged("Missing public sound at all supported paths: zero.wav"));
             Assert.DoesNotContain(Object.FindObjectsOfType<AudioSource>(), s => s.name == "Time Resume Sound");

@@ -4,11 +4,7 @@ using System.Collections.Generic;
 
 namespace Il2CppSystem
 {
-    public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
-    {
-        public Object() { }
-        public Object(System.IntPtr pointer) : base(pointer) { }
-    }
+    public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase { }
 }
 
 namespace Il2CppSystem.Collections.Generic
@@ -17,8 +13,6 @@ namespace Il2CppSystem.Collections.Generic
     {
         private readonly System.Collections.Generic.List<T> _items = new System.Collections.Generic.List<T>();
 
-        public int Count => _items.Count;
-        public T this[int index] => _items[index];
         public void Add(T item) => _items.Add(item);
         public bool Remove(T item) => _items.Remove(item);
         public bool Contains(T item) => _items.Contains(item);

@@ -5,9 +5,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
 {
     public abstract class Il2CppObjectBase
     {
-        protected Il2CppObjectBase() { }
-        protected Il2CppObjectBase(IntPtr pointer) { }
-
         /// <summary>The IL2CPP cast: this object as T, or null when it is not one.</summary>
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
     }

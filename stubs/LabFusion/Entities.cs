@@ -131,7 +131,6 @@ namespace LabFusion.Entities
         }
 
         public void Add(TComponent component, NetworkEntity entity) => _entities[component] = entity;
-        public void Remove(TComponent component) => _entities.Remove(component);
     }
 
     public interface IMarrowEntityExtender : IEntityExtender

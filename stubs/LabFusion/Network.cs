@@ -72,19 +72,12 @@ namespace LabFusion.Network
         public static bool HasServer { get; internal set; }
     }
 
-    public sealed class MessageRoute
-    {
-        internal MessageRoute(string name, bool reliable) { Name = name; Reliable = reliable; }
-
-        public string Name { get; }
-        public bool Reliable { get; }
-        public override string ToString() => Name;
-    }
+    public sealed class MessageRoute { }
 
     public static class CommonMessageRoutes
     {
-        public static readonly MessageRoute ReliableToOtherClients = new MessageRoute("ReliableToOtherClients", true);
-        public static readonly MessageRoute UnreliableToOtherClients = new MessageRoute("UnreliableToOtherClients", false);
+        public static readonly MessageRoute ReliableToOtherClients = new MessageRoute();
+        public static readonly MessageRoute UnreliableToOtherClients = new MessageRoute();
     }
 
     public enum NativeMessageTag : byte { EntityPoseUpdate = 1, ObjectDetach = 3, SpawnResponse = 4, DespawnResponse = 5 }
@@ -95,7 +88,6 @@ namespace LabFusion.Network
         public Type Handler;
         public NativeMessageTag? Tag;
         public byte[] Bytes;
-        public MessageRoute Route;
 
         public T Read<T>() where T : INetSerializable, new() => NetSerializer.Read<T>(Bytes);
     }
@@ -106,10 +98,10 @@ namespace LabFusion.Network
 
         public static void RelayModule<TMessage, TData>(TData data, MessageRoute route)
             where TMessage : LabFusion.SDK.Modules.ModuleMessageHandler where TData : INetSerializable
-            => Outbox.Add(new RelayedMessage { Handler = typeof(TMessage), Bytes = NetSerializer.Write(data), Route = route });
+            => Outbox.Add(new RelayedMessage { Handler = typeof(TMessage), Bytes = NetSerializer.Write(data) });
 
         public static void RelayNative<TData>(TData data, NativeMessageTag tag, MessageRoute route) where TData : INetSerializable
-            => Outbox.Add(new RelayedMessage { Tag = tag, Bytes = data != null ? NetSerializer.Write(data) : Array.Empty<byte>(), Route = route });
+            => Outbox.Add(new RelayedMessage { Tag = tag, Bytes = data != null ? NetSerializer.Write(data) : Array.Empty<byte>() });
     }
 
     public struct ReceivedMessage

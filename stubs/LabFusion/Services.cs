@@ -31,7 +31,7 @@ namespace LabFusion.Grabbables
         public static void SendObjectDetach(Hand hand)
         {
             if (NetworkInfo.HasServer)
-                MessageRelay.Outbox.Add(new RelayedMessage { Tag = NativeMessageTag.ObjectDetach, Bytes = Array.Empty<byte>(), Route = CommonMessageRoutes.ReliableToOtherClients });
+                MessageRelay.Outbox.Add(new RelayedMessage { Tag = NativeMessageTag.ObjectDetach, Bytes = Array.Empty<byte>() });
         }
     }
 }

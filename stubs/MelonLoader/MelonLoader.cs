@@ -84,8 +84,6 @@ namespace MelonLoader
             }
         }
 
-        public static void Stop(object routine) => Running.Remove(routine as IEnumerator);
-
         internal static void StepAll()
         {
             foreach (IEnumerator routine in Running.ToArray())

@@ -22,7 +22,6 @@ namespace StandIn
         public Transform Head;
         public Hand LeftHand, RightHand;
         public BaseController LeftController, RightController;
-        public Animator Animator;
         public SkinnedMeshRenderer Body;
         public readonly List<Rigidbody> Bodies = new List<Rigidbody>();
     }
@@ -78,7 +77,7 @@ namespace StandIn
             rig.Health = root.AddComponent<Player_Health>();
             rig.Health._rigManager = rig.Manager;
             rig.Manager.health = rig.Health;
-            rig.Animator = root.AddComponent<Animator>();
+            root.AddComponent<Animator>();
 
             var physics = new GameObject("PhysicsRig");
             physics.transform.SetParent(root.transform, false);

@@ -34,6 +34,5 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
 
         public void Play() => isPlaying = clip != null;
-        public void Stop() => isPlaying = false;
     }
 }

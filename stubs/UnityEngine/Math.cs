@@ -31,7 +31,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -171,6 +170,5 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 1f / 90f;
         public static float unscaledDeltaTime { get; internal set; } = 1f / 90f;
         public static float fixedDeltaTime { get; set; } = 1f / 90f;
-        public static float timeScale { get; set; } = 1f;
     }
 }

@@ -25,7 +25,6 @@ namespace UnityEngine
         public static bool operator ==(Object a, Object b)
             => IsDead(a) || IsDead(b) ? IsDead(a) && IsDead(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsDead(o);
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => _instanceId;
         public override string ToString() => name;
@@ -80,7 +79,6 @@ namespace UnityEngine
         internal readonly List<Component> Components = new List<Component>();
         private bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -89,7 +87,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !Destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -288,8 +285,6 @@ namespace UnityEngine
             rotation = worldRotation;
             position = worldPosition;
         }
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {

@@ -82,8 +82,6 @@ namespace UnityEngine
 
         public Collider collider { get; }
         public Transform transform => collider?.transform;
-        public GameObject gameObject => collider?.gameObject;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public static class Physics
