@@ -31,7 +31,7 @@ namespace LabFusion.Grabbables
         public static void SendObjectDetach(Hand hand)
         {
             if (NetworkInfo.HasServer)
-                MessageRelay.Outbox.Add(new RelayedMessage { Tag = NativeMessageTag.ObjectDetach, Bytes = Array.Empty<byte>() });
+                MessageRelay.RelayNative<INetSerializable>(null, NativeMessageTag.ObjectDetach, CommonMessageRoutes.ReliableToOtherClients);
         }
     }
 }
