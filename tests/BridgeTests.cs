@@ -8,9 +8,6 @@ namespace TimeStopPublic.Tests
 {
     public class BridgeTests : ModTest
     {
-        private static TimeStopPublicData[] Sent(TimeStopPublicAction action)
-            => Network.Sent<TimeStopPublicData>(typeof(TimeStopPublicMessage)).Where(d => d.Action == action).ToArray();
-
         private static int SentCount => Network.Sent<TimeStopPublicData>(typeof(TimeStopPublicMessage)).Length;
 
         private static bool HealGlow(Il2CppSLZ.Marrow.Hand hand)

@@ -10,7 +10,7 @@ namespace TimeStopPublic.Tests
     public class ContinuityTests : ModTest
     {
         private static void Send(byte sender, TimeStopPublicAction action, float radius = 0f, float duration = 0f, Vector3 center = default)
-            => Assert.True(Network.Deliver(typeof(TimeStopPublicMessage), sender, new TimeStopPublicData { Action = action, Radius = radius, Duration = duration, Center = center, TargetPlayer = 255 }));
+            => Deliver(sender, new TimeStopPublicData { Action = action, Radius = radius, Duration = duration, Center = center, TargetPlayer = 255 });
 
         private static NetworkEntity Prop(byte owner, Vector3 position) => Network.RegisterProp(Level.BuildProp("Crate", position), owner);
 

@@ -25,10 +25,10 @@ namespace TimeStopPublic.Tests
 
         private static void Send(byte sender, TimeStopPublicAction action, float radius = 0f, float duration = 0f,
             float moveDuration = 0f, byte target = 0, Vector3 center = default)
-            => Assert.True(Network.Deliver(typeof(TimeStopPublicMessage), sender, new TimeStopPublicData
+            => Deliver(sender, new TimeStopPublicData
             {
                 Action = action, Radius = radius, Duration = duration, MoveDuration = moveDuration, TargetPlayer = target, Center = center
-            }));
+            });
 
         /// <summary>An area stop from the controller far from everything in the level, running until its End.</summary>
         private static void StartFarStop() => Send(Controller, StartArea, radius: 1f, target: 255, center: new Vector3(60f, 0f, 60f));

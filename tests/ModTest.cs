@@ -31,6 +31,13 @@ namespace TimeStopPublic.Tests
 
         protected static bool Logged(string text) => MelonLogger.Lines.Any(line => line.Contains(text));
 
+        /// <summary>An ability message from that player arrives at the mod's registered handler.</summary>
+        protected static void Deliver(byte sender, TimeStopPublicData data) => Assert.True(Network.Deliver(typeof(TimeStopPublicMessage), sender, data));
+
+        /// <summary>The ability messages of that action this client sent.</summary>
+        protected static TimeStopPublicData[] Sent(TimeStopPublicAction action)
+            => Network.Sent<TimeStopPublicData>(typeof(TimeStopPublicMessage)).Where(d => d.Action == action).ToArray();
+
         /// <summary>The mod's sound folder under the working folder; it goes away after each test.</summary>
         protected static readonly string SoundFolder = Path.Combine(Directory.GetCurrentDirectory(), "TimeStopMod");
 

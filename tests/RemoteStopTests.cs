@@ -27,8 +27,8 @@ namespace TimeStopPublic.Tests
         }
 
         private static void Send(byte sender, A action, Vector3 center = default, float radius = 0f, float duration = 0f, float move = 0f, byte target = 0)
-            => Assert.True(Network.Deliver(typeof(TimeStopPublicMessage), sender, new TimeStopPublicData
-            { Action = action, Center = center, Radius = radius, Duration = duration, MoveDuration = move, TargetPlayer = target }));
+            => Deliver(sender, new TimeStopPublicData
+            { Action = action, Center = center, Radius = radius, Duration = duration, MoveDuration = move, TargetPlayer = target });
 
         private static Vector3 V(float x, float y, float z) => new Vector3(x, y, z);
         private static Rigidbody Prop(Vector3 at) => Level.BuildProp("Prop", at).GetComponent<Rigidbody>();
@@ -39,13 +39,12 @@ namespace TimeStopPublic.Tests
         private static AudioSource Sound(string name, string clip = "") => Object.FindObjectsOfType<AudioSource>()
             .Single(s => s.name == name && s.isPlaying && s.clip.name.Contains(clip));
 
-        private static Color Emission(Renderer renderer)
+        private static Color BlockColor(Renderer renderer, string property = "_EmissionColor")
         {
             var block = new MaterialPropertyBlock();
             renderer.GetPropertyBlock(block);
-            return block.GetColor("_EmissionColor");
+            return block.GetColor(property);
         }
-
 
         [Fact]
         public void AreaStopFreezesEverythingInReachUntilEnd()
@@ -130,22 +129,20 @@ namespace TimeStopPublic.Tests
             _c.Body.SetPropertyBlock(own);
             Send(C, A.Dodge, duration: 0f, target: 0);
             Game.Frame();
-            Assert.Equal(new Color(4f, 4f, 4f, 1f), Emission(_c.Body));
+            Assert.Equal(new Color(4f, 4f, 4f, 1f), BlockColor(_c.Body));
             Assert.Equal(_c.Head.position, Sound("Dodge Sound").transform.position);
             Assert.True(LocalFrozen);
             Game.Run(0.2f);
             Assert.False(LocalFrozen);
-            Assert.Equal(default, Emission(_c.Body));
+            Assert.Equal(default, BlockColor(_c.Body));
 
             // A second flash lit over the first's white still ends with the renderer's own block.
             Send(C, A.Dodge, duration: 0f, target: 0);
             Game.Run(0.1f);
             Send(C, A.Dodge, duration: 0f, target: 0);
             Game.Run(0.3f);
-            var block = new MaterialPropertyBlock();
-            _c.Body.GetPropertyBlock(block);
-            Assert.Equal(default, block.GetColor("_EmissionColor"));
-            Assert.Equal(Color.red, block.GetColor("_Color"));
+            Assert.Equal(default, BlockColor(_c.Body));
+            Assert.Equal(Color.red, BlockColor(_c.Body, "_Color"));
         }
 
         [Fact]
@@ -231,7 +228,7 @@ namespace TimeStopPublic.Tests
             Assert.Equal(_c.Head.position, Sound("My Time Stop Sound", "mytime").transform.position);
             foreach (string sound in new[] { "Time Resume Sound/zero", "Time Resume Sound/toki", "Healing Sound/Healing.wav", "Healing Sound/heal.wav", "Counter Sound/", "Dash Sound/", "Void Punch Sound/" })
                 Sound(sound.Split('/')[0], sound.Split('/')[1]);
-            Assert.Equal(new Color(4f, 4f, 4f, 1f), Emission(_c.Body));
+            Assert.Equal(new Color(4f, 4f, 4f, 1f), BlockColor(_c.Body));
             Assert.Equal(_c.RightHand.transform, Sound("Spin Start Sound").transform.parent);
             Assert.Equal(crate.transform, Sound("Spin Flying Sound").transform.parent);
             Assert.Equal(2, Object.FindObjectsOfType<AudioSource>().Count(s => s.name == "Spin Homing Sound"));

@@ -18,11 +18,6 @@ namespace TimeStopPublic.Tests
 
         private static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, $"expected {expected}, got {actual}");
 
-        private static TimeStopPublicData[] Sent(TimeStopPublicAction action)
-            => Network.Sent<TimeStopPublicData>(typeof(TimeStopPublicMessage)).Where(d => d.Action == action).ToArray();
-
-        private static void Deliver(byte sender, TimeStopPublicData data) => Assert.True(Network.Deliver(typeof(TimeStopPublicMessage), sender, data));
-
         private static void Taps(BaseController controller, int taps, float gap = 0.3f)
         {
             for (int i = 0; i < taps; i++)

@@ -83,7 +83,7 @@ namespace TimeStopPublic.Tests
             Network.StartServer();
             Network.Join(1, ControllerPlatform, Vector3.zero);
             Game.Frame();
-            Assert.True(Network.Deliver(typeof(TimeStopPublicMessage), 1, new TimeStopPublicData { Action = TimeStopPublicAction.PrivateResumeCue, Duration = 1f }));
+            Deliver(1, new TimeStopPublicData { Action = TimeStopPublicAction.PrivateResumeCue, Duration = 1f });
             Game.Frame();
             Assert.True(Logged("Missing public sound at all supported paths: zero.wav"));
             Assert.DoesNotContain(Object.FindObjectsOfType<AudioSource>(), s => s.name == "Time Resume Sound");
