@@ -116,9 +116,9 @@ namespace TimeStopPublic
                 });
                 body.velocity = Vector3.zero;
                 body.angularVelocity = Vector3.zero;
-                // Reuses a relay already on the body; every relay in the list is destroyed when
-                // the spin ends.
-                var relay = body.GetComponent<SpinRagdollContactRelay>() ?? body.gameObject.AddComponent<SpinRagdollContactRelay>();
+                // A new relay each spin, as an earlier spin's relay is destroyed at the end of the
+                // frame; every relay in the list is destroyed when the spin ends.
+                var relay = body.gameObject.AddComponent<SpinRagdollContactRelay>();
                 spin.ContactRelays.Add(relay);
             }
             // If the state switch fails, the spin still proceeds; UpdateLocalSpin retries the

@@ -187,6 +187,8 @@ namespace TimeStopPublic.Tests
             Vector3 hand = _c.RightHand.transform.position;
             Vector3 offset = Local.Feet.position - hand;
             Send(C, A.SpinPlayerStart, hand, duration: 16f, target: 0);
+            // A new spin over one not yet ended still hears its contacts.
+            Send(C, A.SpinPlayerStart, hand, duration: 16f, target: 0);
             Send(C, A.SpinPlayerUpdate, hand + Vector3.up, target: 0);
             Game.Frame();
             Assert.Equal(RigManager.BodyState.Static, Local.Manager.bodyState);
