@@ -231,10 +231,10 @@ namespace TimeStopPublic
         {
             // Negative radii become 0, so a stop with a bad radius freezes only what sits exactly
             // on its center column.
-            float maximum = Mathf.Clamp(stop.Radius, 0f, 99f);
-            float target = world ? Mathf.Min(99f, maximum * 2f) : maximum;
+            float maximum = Mathf.Clamp(stop.Radius, 0f, MaximumTimeStopRadius);
+            float target = world ? Mathf.Min(MaximumTimeStopRadius, maximum * 2f) : maximum;
             if (stop.StartedAt <= 0f) return target;
-            float duration = stop.WaveOutDuration > 0f ? stop.WaveOutDuration : 0.5f;
+            float duration = stop.WaveOutDuration > 0f ? stop.WaveOutDuration : DefaultWaveTravelDuration;
             float progress = Mathf.Clamp01((Time.realtimeSinceStartup - stop.StartedAt) / duration);
             return target * progress;
         }
@@ -471,8 +471,8 @@ namespace TimeStopPublic
 
 
         internal void SpawnRadiusWave(Vector3 center, float radius, Transform returnTarget = null,
-            float outwardDuration = 0.5f,
-            float inwardDuration = 0.5f)
+            float outwardDuration = DefaultWaveTravelDuration,
+            float inwardDuration = DefaultWaveTravelDuration)
         {
             if (radius <= 0f) return;
             GameObject waveObject = GameObject.CreatePrimitive(PrimitiveType.Sphere);
@@ -517,7 +517,7 @@ namespace TimeStopPublic
                 // the kill.
                 Vector3 origin = (Player.PhysicsRig != null && Player.PhysicsRig._feetRb != null ?
                     Player.PhysicsRig._feetRb.position : Player.RigManager.transform.position) +
-                    direction * 500f + Vector3.down * 500f;
+                    direction * SuperPunchPlayerTeleportDistance + Vector3.down * SuperPunchPlayerTeleportDepth;
                 Player.RigManager.Teleport(origin, false);
             }
             if (Player.PhysicsRig != null)

@@ -54,7 +54,7 @@ namespace TimeStopPublic
                     Vector3 direction = sourceBody.velocity.sqrMagnitude > 0.01f ? sourceBody.velocity.normalized : Vector3.up;
                     // The player height is clamped to 0.25..99 before sending. The receiving side
                     // clamps again in ApplyLocalSpinImpactLift.
-                    TimeStopPublicBridge.SendSpinImpactLift(networkPlayer.PlayerID.SmallID, Mathf.Clamp(playerHeight, 0.25f, 99f), direction);
+                    TimeStopPublicBridge.SendSpinImpactLift(networkPlayer.PlayerID.SmallID, Mathf.Clamp(playerHeight, 0.25f, MaximumSpinSetting), direction);
                     return true;
                 }
             }
@@ -78,7 +78,7 @@ namespace TimeStopPublic
             Transform targetRoot = puppet != null ? puppet.transform : brain.transform;
             // NPC heights are clamped to 0.5..99. For example, a height of 2 under -9.81 gravity
             // gives sqrt(39.24), about 6.26 m/s upward.
-            float verticalSpeed = HeightToVerticalSpeed(Mathf.Clamp(npcHeight, 0.5f, 99f));
+            float verticalSpeed = HeightToVerticalSpeed(Mathf.Clamp(npcHeight, 0.5f, MaximumSpinSetting));
             // Only the horizontal part of the throw carries over, capped at 4.5 m/s. Its vertical
             // part is replaced by the computed lift.
             Vector3 horizontal = Vector3.ClampMagnitude(Vector3.ProjectOnPlane(sourceBody.velocity, Vector3.up), 4.5f);
@@ -128,7 +128,7 @@ namespace TimeStopPublic
 
             // Same 0.25..99 clamp the sender applies, so a message carrying any height stays in
             // range.
-            float verticalSpeed = HeightToVerticalSpeed(Mathf.Clamp(height, 0.25f, 99f));
+            float verticalSpeed = HeightToVerticalSpeed(Mathf.Clamp(height, 0.25f, MaximumSpinSetting));
             Vector3 horizontal = Vector3.ProjectOnPlane(direction, Vector3.up);
             if (horizontal.sqrMagnitude > 0.001f)
             {

@@ -389,7 +389,7 @@ namespace TimeStopPublic
             // Without a snapshot, spring has a floor of 100 and muscle, mapping and joint-anchor
             // settings go back to full.
             puppet.muscleSpring = motion != null ? motion.Spring : Mathf.Max(100f, puppet.muscleSpring);
-            puppet.muscleDamper = motion != null ? motion.Damper : Mathf.Max(SuperPunchCollisionGhostDuration, puppet.muscleDamper);
+            puppet.muscleDamper = motion != null ? motion.Damper : Mathf.Max(10f, puppet.muscleDamper);
             puppet.muscleWeight = motion != null ? motion.MuscleWeight : 1f;
             puppet.mappingWeight = motion != null ? motion.MappingWeight : 1f;
             puppet.updateJointAnchors = motion != null ? motion.JointAnchors : true;
@@ -523,8 +523,8 @@ namespace TimeStopPublic
                     continue;
 
                 Transform head = player.RigRefs.Head;
-                // This compares a squared distance, so the constant is a squared range.
-                if ((head.position - localHead.position).sqrMagnitude > PublicSpinAngularAcceleration)
+                // This compares a squared distance: 900 is the 30 m range squared.
+                if ((head.position - localHead.position).sqrMagnitude > 900f)
                     continue;
 
                 _healthPlayersSeen.Add(player);
@@ -697,7 +697,7 @@ namespace TimeStopPublic
 
             // The delta label starts fading 0.45 s after a change and slides toward the bar as it
             // fades.
-            float visibility = 1f - Mathf.Clamp01((sinceChange - 0.45f) / PublicSpinTapWindow);
+            float visibility = 1f - Mathf.Clamp01((sinceChange - 0.45f) / 0.55f);
             state.DeltaText.text = state.Valid && state.Delta != 0 && visibility > 0f ? (state.Delta > 0 ? "+" : "") + state.Delta.ToString() + "%" : "";
             colour.a = visibility;
             state.DeltaText.color = colour;

@@ -342,7 +342,7 @@ namespace TimeStopPublic
                 // Every non-kinematic NPC body gets the same velocity along the hand's forward
                 // axis. Speed is clamped to 1..40 with 1.5 m/s upward added, so a setting of 60
                 // throws at 40.
-                Vector3 throwVelocity = axis * Mathf.Clamp(_publicSpinNpcThrowSpeed.Value, 1f, 40f) +
+                Vector3 throwVelocity = axis * Mathf.Clamp(_publicSpinNpcThrowSpeed.Value, 1f, MaximumPublicSpinThrowSpeed) +
                                         Vector3.up * 1.5f;
                 float angularSpeed = _publicSpinAngularSpeedDegrees * Mathf.Deg2Rad;
                 foreach (PublicSpinBodyState state in _publicSpinBodies)
@@ -367,7 +367,7 @@ namespace TimeStopPublic
                     _publicSpinPrimaryBody.velocity = releaseDir * Mathf.Clamp(
                         _publicSpinThrowSpeed.Value,
                         1f,
-                        40f);
+                        MaximumPublicSpinThrowSpeed);
                     _publicSpinPrimaryBody.angularVelocity = axis *
                                                              (_publicSpinAngularSpeedDegrees * Mathf.Deg2Rad);
                     _publicSpinPrimaryBody.WakeUp();
@@ -378,10 +378,10 @@ namespace TimeStopPublic
                     _publicSpinPrimaryBody.gameObject.AddComponent<SpinThrownImpactRelay>();
                 impactRelay.Initialize(
                     _publicSpinPrimaryBody,
-                    4f,
-                    1.5f,
+                    PublicSpinNpcImpactHeight,
+                    PublicSpinPlayerImpactHeight,
                     15f);
-                // ReturnAt is clamped between 0.25 s and SuperPunchCollisionGhostDuration, and the
+                // ReturnAt is clamped between 0.25 s and 10 s, and the
                 // entry is dropped after 20 s regardless. RequireGrabRelease is set when the grip
                 // is still down at release, so a throw made with the grip held cannot start homing
                 // until the grip is let go once.
@@ -394,12 +394,12 @@ namespace TimeStopPublic
                     ReturnAt = Time.realtimeSinceStartup + Mathf.Clamp(
                         _publicSpinHomingDelay.Value,
                         0.25f,
-                        SuperPunchCollisionGhostDuration),
+                        10f),
                     ExpiresAt = Time.realtimeSinceStartup + 20f,
                     OriginalUseGravity = _publicSpinPrimaryBody.useGravity,
                     OriginalDrag = _publicSpinPrimaryBody.drag,
                     RequireGrabRelease = PublicSpinController != null &&
-                                         PublicSpinController.GetGripForce() >= PublicSpinTapWindow
+                                         PublicSpinController.GetGripForce() >= 0.55f
                 });
             }
             // When a spin is cancelled during virtual hold with the grip still down and the hand
@@ -407,7 +407,7 @@ namespace TimeStopPublic
             if (!releasedNormally && _publicSpinVirtualHold && _publicSpinHeldObject != null &&
                 PublicSpinHand != null && PublicSpinController != null &&
                 Player.GetObjectInHand(PublicSpinHand) == null &&
-                PublicSpinController.GetGripForce() >= PublicSpinTapWindow)
+                PublicSpinController.GetGripForce() >= 0.55f)
             {
                 try
                 {
@@ -536,7 +536,7 @@ namespace TimeStopPublic
                     continue;
                 }
 
-                bool gripHeldNow = controller != null && controller.GetGripForce() >= PublicSpinTapWindow;
+                bool gripHeldNow = controller != null && controller.GetGripForce() >= 0.55f;
                 if (state.RequireGrabRelease)
                 {
                     if (!gripHeldNow)
@@ -676,7 +676,7 @@ namespace TimeStopPublic
                     TimeStopPublicBridge.MaintainBodyControl(state.Body))
                 {
                     Vector3 delta = target - state.Body.worldCenterOfMass;
-                    float homingSpeed = Mathf.Clamp(_publicSpinHomingSpeed.Value, 2f, 40f);
+                    float homingSpeed = Mathf.Clamp(_publicSpinHomingSpeed.Value, 2f, MaximumPublicSpinHomingSpeed);
                     // Speed scales with distance and is clamped between 1.5 and the homing
                     // setting, itself kept in 2..40. With a setting of 20: at 1 m it is 6 m/s, at
                     // 5 m it is 30 clamped to 20, and at 0.1 m it is 0.6 raised to 1.5.

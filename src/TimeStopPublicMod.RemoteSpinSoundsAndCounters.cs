@@ -152,7 +152,7 @@ namespace TimeStopPublic
                 }
                 // Ends 1.5 s after the first contact that is not part of the player's own rig.
                 // Without such a contact, it ends 30 s after release.
-                bool impactReady = spin.HasContact && spin.ContactAt >= 0f && now - spin.ContactAt >= 1.5f;
+                bool impactReady = spin.HasContact && spin.ContactAt >= 0f && now - spin.ContactAt >= SpinRagdollContactGetUpDelay;
                 if (impactReady || now - spin.ReleasedAt >= 30f) { EndLocalSpin(); return; }
                 // Re-applies Static every frame in case something else switched the body state.
                 try { if (BoneLib.Player.RigManager.bodyState != RigManager.BodyState.Static) BoneLib.Player.RigManager.SwitchBodyState(RigManager.BodyState.Static); }

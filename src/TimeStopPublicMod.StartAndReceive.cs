@@ -108,11 +108,11 @@ public sealed partial class TimeStopPublicMod : MelonMod
         _publicSpinHomingDelay = _publicPreferences.CreateEntry("HomingDelay", 1f, description: "Seconds after release before held Grab recalls the prop.");
         _publicSpinHomingSpeed = _publicPreferences.CreateEntry("HomingSpeed", 16f, description: "Maximum Spin homing return speed in metres per second.");
         // Stored values are clamped on load to the same ranges the menu sliders allow.
-        _publicSpinHomingSpeed.Value = Mathf.Clamp(_publicSpinHomingSpeed.Value, 2f, 40f);
-        _publicSpinThrowSpeed = _publicPreferences.CreateEntry("ThrowSpeed", SuperPunchCollisionGhostDuration, description: "Spin prop launch speed in metres per second.");
+        _publicSpinHomingSpeed.Value = Mathf.Clamp(_publicSpinHomingSpeed.Value, 2f, MaximumPublicSpinHomingSpeed);
+        _publicSpinThrowSpeed = _publicPreferences.CreateEntry("ThrowSpeed", 10f, description: "Spin prop launch speed in metres per second.");
         _publicSpinNpcThrowSpeed = _publicPreferences.CreateEntry("NpcThrowSpeed", 8f, description: "Forward launch speed of an NPC released from Spin.");
-        _publicSpinThrowSpeed.Value = Mathf.Clamp(_publicSpinThrowSpeed.Value, 1f, 40f);
-        _publicSpinNpcThrowSpeed.Value = Mathf.Clamp(_publicSpinNpcThrowSpeed.Value, 1f, 40f);
+        _publicSpinThrowSpeed.Value = Mathf.Clamp(_publicSpinThrowSpeed.Value, 1f, MaximumPublicSpinThrowSpeed);
+        _publicSpinNpcThrowSpeed.Value = Mathf.Clamp(_publicSpinNpcThrowSpeed.Value, 1f, MaximumPublicSpinThrowSpeed);
         SetupPublicBoneMenu();
 
         Hooking.OnLevelUnloaded += OnLevelUnloaded;
@@ -142,11 +142,11 @@ public sealed partial class TimeStopPublicMod : MelonMod
         page.CreateBool("Enabled", Color.yellow, _publicSpinEnabled.Value, value => { _publicSpinEnabled.Value = value; if (!value) { CancelPublicSpin(true); } _publicPreferences.SaveToFile(false); });
         // Only the menu and the arming code clamp this value. The stored preference itself is not
         // clamped on load.
-        page.CreateFloat("Ready timeout", new Color(0.95f, 0.75f, 0.15f), Mathf.Clamp(_publicSpinArmTimeout.Value, SuperPunchCollisionGhostDuration, 15f), 0.5f, SuperPunchCollisionGhostDuration, 15f, value => { _publicSpinArmTimeout.Value = Mathf.Clamp(value, SuperPunchCollisionGhostDuration, 15f); _publicPreferences.SaveToFile(false); });
-        page.CreateFloat("Homing delay", new Color(0.95f, PublicSpinTapWindow, 0.1f), Mathf.Clamp(_publicSpinHomingDelay.Value, 0.25f, SuperPunchCollisionGhostDuration), 0.25f, 0.25f, SuperPunchCollisionGhostDuration, value => { _publicSpinHomingDelay.Value = Mathf.Clamp(value, 0.25f, SuperPunchCollisionGhostDuration); _publicPreferences.SaveToFile(false); });
-        page.CreateFloat("Homing speed", new Color(0.95f, 0.42f, 0.12f), Mathf.Clamp(_publicSpinHomingSpeed.Value, 2f, 40f), 1f, 2f, 40f, value => { _publicSpinHomingSpeed.Value = Mathf.Clamp(value, 2f, 40f); _publicPreferences.SaveToFile(false); });
-        page.CreateFloat("Throw speed", new Color(1f, 0.42f, 0.08f), Mathf.Clamp(_publicSpinThrowSpeed.Value, 1f, 40f), 1f, 1f, 40f, value => { _publicSpinThrowSpeed.Value = Mathf.Clamp(value, 1f, 40f); _publicPreferences.SaveToFile(false); });
-        page.CreateFloat("NPC throw speed", new Color(0.5f, 1f, 0.2f), Mathf.Clamp(_publicSpinNpcThrowSpeed.Value, 1f, 40f), 1f, 1f, 40f, value => { _publicSpinNpcThrowSpeed.Value = Mathf.Clamp(value, 1f, 40f); _publicPreferences.SaveToFile(false); });
+        page.CreateFloat("Ready timeout", new Color(0.95f, 0.75f, 0.15f), Mathf.Clamp(_publicSpinArmTimeout.Value, 10f, 15f), 0.5f, 10f, 15f, value => { _publicSpinArmTimeout.Value = Mathf.Clamp(value, 10f, 15f); _publicPreferences.SaveToFile(false); });
+        page.CreateFloat("Homing delay", new Color(0.95f, 0.55f, 0.1f), Mathf.Clamp(_publicSpinHomingDelay.Value, 0.25f, 10f), 0.25f, 0.25f, 10f, value => { _publicSpinHomingDelay.Value = Mathf.Clamp(value, 0.25f, 10f); _publicPreferences.SaveToFile(false); });
+        page.CreateFloat("Homing speed", new Color(0.95f, 0.42f, 0.12f), Mathf.Clamp(_publicSpinHomingSpeed.Value, 2f, MaximumPublicSpinHomingSpeed), 1f, 2f, MaximumPublicSpinHomingSpeed, value => { _publicSpinHomingSpeed.Value = Mathf.Clamp(value, 2f, MaximumPublicSpinHomingSpeed); _publicPreferences.SaveToFile(false); });
+        page.CreateFloat("Throw speed", new Color(1f, 0.42f, 0.08f), Mathf.Clamp(_publicSpinThrowSpeed.Value, 1f, MaximumPublicSpinThrowSpeed), 1f, 1f, MaximumPublicSpinThrowSpeed, value => { _publicSpinThrowSpeed.Value = Mathf.Clamp(value, 1f, MaximumPublicSpinThrowSpeed); _publicPreferences.SaveToFile(false); });
+        page.CreateFloat("NPC throw speed", new Color(0.5f, 1f, 0.2f), Mathf.Clamp(_publicSpinNpcThrowSpeed.Value, 1f, MaximumPublicSpinThrowSpeed), 1f, 1f, MaximumPublicSpinThrowSpeed, value => { _publicSpinNpcThrowSpeed.Value = Mathf.Clamp(value, 1f, MaximumPublicSpinThrowSpeed); _publicPreferences.SaveToFile(false); });
     }
 
     internal static void RegisterPrivateAbilityOwner()
@@ -380,7 +380,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
             if (data.TargetPlayer == PlayerIDManager.LocalSmallID)
             {
                 // The lift is capped at 1.5 unless the sender is a known controller.
-                ApplyLocalSpinImpactLift(Mathf.Min(data.Radius, senderKnownController ? 99f : 1.5f), data.Center);
+                ApplyLocalSpinImpactLift(Mathf.Min(data.Radius, senderKnownController ? MaximumSpinSetting : PublicSpinPlayerImpactHeight), data.Center);
             }
             return;
         }
@@ -482,7 +482,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
                     Radius = data.Radius,
                     Target = data.TargetPlayer,
                     EndsAt = data.Duration > 0f ? Time.realtimeSinceStartup + data.Duration : -1f,
-                    FreezeLocalAt = data.Action == TimeStopPublicAction.StartArea && _privateAbilityOwner ? Time.realtimeSinceStartup + 2f : Time.realtimeSinceStartup,
+                    FreezeLocalAt = data.Action == TimeStopPublicAction.StartArea && _privateAbilityOwner ? Time.realtimeSinceStartup + ForeignAreaGraceDuration : Time.realtimeSinceStartup,
                     StartedAt = Time.realtimeSinceStartup,
                     WaveOutDuration = Mathf.Max(0.05f, data.MoveDuration),
                     Initiator = sender,
@@ -660,7 +660,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
         _publicSpinLeft = left;
         _publicSpinArmed = true;
         // The timeout is clamped at use, since the stored value is not clamped on load.
-        _publicSpinArmedUntil = Time.realtimeSinceStartup + Mathf.Clamp(_publicSpinArmTimeout.Value, SuperPunchCollisionGhostDuration, 15f);
+        _publicSpinArmedUntil = Time.realtimeSinceStartup + Mathf.Clamp(_publicSpinArmTimeout.Value, 10f, 15f);
         Notify("SPIN READY", left ? "Hold a prop or NPC with left Grab" : "Hold a prop or NPC with right Grab", NotificationType.Information);
         // Runs the spin update at once instead of waiting for the next frame.
         UpdatePublicSpin();
