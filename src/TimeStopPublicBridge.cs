@@ -18,8 +18,7 @@ namespace TimeStopPublic
     {
         internal static Func<Rigidbody, bool> PrivateBodyDriven;
         /// <summary>
-        /// Byte sentinel for "no player". Several senders write the literal 255, which is the same
-        /// value.
+        /// Byte sentinel for "no player".
         /// </summary>
         public const byte NoTarget = 255;
 
@@ -36,7 +35,7 @@ namespace TimeStopPublic
             if (entity == null || !entity.IsRegistered) return;
             Send(new TimeStopPublicData
             {
-                Action = TimeStopPublicAction.HealProp, Initiator = TimeStopPublicMod.UseNativeAuraTransport ? (byte)172 : (byte)0,
+                Action = TimeStopPublicAction.HealProp, Initiator = TimeStopPublicMod.UseNativeAuraTransport ? TimeStopPublicMod.NativeAuraTransport : (byte)0,
                 Radius = entity.ID, Duration = active ? 30f : 0f
             });
         }
@@ -119,7 +118,7 @@ namespace TimeStopPublic
             Send(new TimeStopPublicData
             {
                 Action = TimeStopPublicAction.MassSpinTargetGlow, Radius = entity.ID,
-                Duration = active ? 3f : 0f, TargetPlayer = 255
+                Duration = active ? 3f : 0f, TargetPlayer = NoTarget
             });
         }
 
@@ -129,7 +128,7 @@ namespace TimeStopPublic
             Send(new TimeStopPublicData
             {
                 Action = TimeStopPublicAction.MassSpinHandGlow,
-                Duration = active ? 3f : 0f, TargetPlayer = 255
+                Duration = active ? 3f : 0f, TargetPlayer = NoTarget
             });
         }
 
@@ -139,7 +138,7 @@ namespace TimeStopPublic
             if (entity == null || !entity.IsRegistered) return;
             Send(new TimeStopPublicData
             {
-                Action = TimeStopPublicAction.NaosuGlow, Initiator = TimeStopPublicMod.UseNativeAuraTransport ? (byte)172 : (byte)0,
+                Action = TimeStopPublicAction.NaosuGlow, Initiator = TimeStopPublicMod.UseNativeAuraTransport ? TimeStopPublicMod.NativeAuraTransport : (byte)0,
                 Radius = entity.ID, TargetPlayer = (byte)(left ? 1 : 0),
                 Duration = active ? 3f : 0f, MoveDuration = attached ? 1f : 0f
             });
@@ -158,7 +157,7 @@ namespace TimeStopPublic
         }
         public static void SendPrivateAfterimage(Vector3 position)
         {
-            Send(new TimeStopPublicData { Action = TimeStopPublicAction.PrivateAfterimage, Center = position, TargetPlayer = 255 });
+            Send(new TimeStopPublicData { Action = TimeStopPublicAction.PrivateAfterimage, Center = position, TargetPlayer = NoTarget });
         }
         public static void SendPlayerImpulse(byte targetPlayer, Vector3 velocity, bool replaceVelocity = true)
         {
@@ -411,7 +410,7 @@ namespace TimeStopPublic
         {
             TimeStopPublicMod.Instance?.SetLocalSpinGlow(active);
             TimeStopPublicData glow = new TimeStopPublicData
-            { Action = TimeStopPublicAction.SpinGlow, TargetPlayer = 255 };
+            { Action = TimeStopPublicAction.SpinGlow, TargetPlayer = NoTarget };
             // The owner always sends 0. A non-owner sends 1 only when the public spin uses the
             // left hand.
             glow.MoveDuration = TimeStopPublicMod.PrivateAbilityOwner || TimeStopPublicMod.Instance?.PublicSpinUsesLeftHand != true ? 0f : 1f;

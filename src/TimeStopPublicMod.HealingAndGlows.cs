@@ -499,7 +499,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
         // Applying directly drops any queued copy with the same sender, action and entity.
         _pendingAuraEffects.Remove((sender, data.Action, (ushort)data.Radius));
         SetNaosuGlow(sender, root, data.TargetPlayer == 1, data.Duration > 0f,
-            data.MoveDuration == 1f, data.Initiator != 172);
+            data.MoveDuration == 1f, data.Initiator != NativeAuraTransport);
     }
 
     internal void SetNaosuGlow(byte sender, GameObject root, bool left, bool active,

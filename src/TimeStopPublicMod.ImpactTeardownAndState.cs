@@ -276,7 +276,7 @@ namespace TimeStopPublic
         /// </summary>
         private readonly List<bool> _vanishedRendererStates = new List<bool>();
         private float _vanishUntil = -1f;
-        private byte _vanishSender = 255;
+        private byte _vanishSender = byte.MaxValue;
         private float _nextVanishRefresh = -1f;
         private readonly Dictionary<byte, GameObject> _remoteSuperPunchGlows = new Dictionary<byte, GameObject>();
         private readonly Dictionary<byte, GameObject> _remoteSpinGlows = new Dictionary<byte, GameObject>();
