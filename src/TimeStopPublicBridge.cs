@@ -168,7 +168,7 @@ namespace TimeStopPublic
         }
         public static void PlayAndBroadcastImpactFlash(Vector3 position)
         {
-            TimeStopPublicMod.Instance?.SpawnCodeImpactFlash(position);
+            TimeStopPublicMod.Instance?.SpawnImpactFlash(position);
             SendPrivateAbilityCue(position, 4);
         }
 

@@ -100,16 +100,16 @@ namespace TimeStopPublic
             // the sender flash below.
             if (data.TargetPlayer == 6 || data.TargetPlayer == 7)
             { PlayHealingCue(data.Center, data.TargetPlayer == 7); return; }
-            else if (data.TargetPlayer == 4) { SpawnCodeImpactFlash(data.Center); return; }
+            else if (data.TargetPlayer == 4) { SpawnImpactFlash(data.Center); return; }
             else if (data.TargetPlayer == 0)
             {
-                if (_compatCounterSound != null) PlaySpatialSound(_compatCounterSound, data.Center, "Counter Sound", 2f, 65f);
-                else MelonCoroutines.Start(LoadAndPlayLooseSound("counter.wav", clip => _compatCounterSound = clip, data.Center, "Counter Sound", 2f, 65f));
+                if (_counterSound != null) PlaySpatialSound(_counterSound, data.Center, "Counter Sound", 2f, 65f);
+                else MelonCoroutines.Start(LoadAndPlayLooseSound("counter.wav", clip => _counterSound = clip, data.Center, "Counter Sound", 2f, 65f));
             }
             else if (data.TargetPlayer == 1)
             {
-                if (_compatDashSound != null) PlaySpatialSound(_compatDashSound, data.Center, "Dash Sound", 1.35f, 65f);
-                else MelonCoroutines.Start(LoadAndPlayLooseSound("dash.wav", clip => _compatDashSound = clip, data.Center, "Dash Sound", 1.35f, 65f));
+                if (_dashSound != null) PlaySpatialSound(_dashSound, data.Center, "Dash Sound", 1.35f, 65f);
+                else MelonCoroutines.Start(LoadAndPlayLooseSound("dash.wav", clip => _dashSound = clip, data.Center, "Dash Sound", 1.35f, 65f));
             }
             else if (data.TargetPlayer == 2)
             {
@@ -129,12 +129,12 @@ namespace TimeStopPublic
             if (data.Radius > 0.5f) FlashRemotePlayer(sender);
         }
 
-        internal void SpawnCodeImpactFlash(Vector3 position)
+        internal void SpawnImpactFlash(Vector3 position)
         {
-            MelonCoroutines.Start(CodeImpactFlash(position));
+            MelonCoroutines.Start(ImpactFlash(position));
         }
 
-        private static IEnumerator CodeImpactFlash(Vector3 position)
+        private static IEnumerator ImpactFlash(Vector3 position)
         {
             Shader shader = Shader.Find("Sprites/Default") ?? Shader.Find("Universal Render Pipeline/Unlit");
             if (shader == null) yield break;
@@ -434,7 +434,7 @@ namespace TimeStopPublic
                 // Heal cues from one sender play at most once every 1.8 s.
                 if (_publicHealCues.TryGetValue(sender, out float previous) && now - previous < 1.8f) return;
                 _publicHealCues[sender] = now;
-                Transform cueHand = ResolveSpinCueHand(sender, false);
+                Transform cueHand = ResolvePlayerHand(sender, false);
                 if (cueHand != null) PlayHealingCue(cueHand.position, false);
                 return;
             }
@@ -447,7 +447,7 @@ namespace TimeStopPublic
             bool contact = false;
             foreach (bool leftHand in new[] { true, false })
             {
-                Transform hand = ResolveSpinCueHand(sender, leftHand);
+                Transform hand = ResolvePlayerHand(sender, leftHand);
                 Hand expectedHand = leftHand ? target.RigRefs.LeftHand : target.RigRefs.RightHand;
                 // Holding a grip on the local physics rig counts as contact, even when the hand
                 // position cannot be found.

@@ -20,7 +20,7 @@ namespace TimeStopPublic
         {
             // An existing glow that is already on the resolved hand is kept. Anything else is
             // destroyed and replaced, so there is at most one glow per sender.
-            Transform hand = active ? ResolveSpinCueHand(sender, leftHand) : null;
+            Transform hand = active ? ResolvePlayerHand(sender, leftHand) : null;
             if (_remoteSpinGlows.TryGetValue(sender, out GameObject existing))
             {
                 if (!active)

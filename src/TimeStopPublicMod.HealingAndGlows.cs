@@ -42,9 +42,9 @@ public sealed partial class TimeStopPublicMod : MelonMod
             return;
         }
 
-        var world = entity.GetExtender<NetworkProp>()?.MarrowEntity;
-        var puppetEntity = entity.GetExtender<PuppetMasterExtender>()?.Component;
-        GameObject npcRoot = world != null ? world.gameObject : puppetEntity?.gameObject;
+        var marrowEntity = entity.GetExtender<NetworkProp>()?.MarrowEntity;
+        var puppet = entity.GetExtender<PuppetMasterExtender>()?.Component;
+        GameObject npcRoot = marrowEntity != null ? marrowEntity.gameObject : puppet?.gameObject;
         // Roots under a RigManager are skipped so player rigs are never treated as NPCs.
         if (npcRoot == null || !npcRoot.activeInHierarchy || npcRoot.GetComponentInParent<RigManager>() != null)
         {
@@ -54,9 +54,9 @@ public sealed partial class TimeStopPublicMod : MelonMod
         // around the puppet.
         var brain = npcRoot.GetComponentInChildren<AIBrain>(true);
         brain ??= npcRoot.GetComponentInParent<AIBrain>();
-        if (brain == null && puppetEntity != null)
+        if (brain == null && puppet != null)
         {
-            brain = puppetEntity.GetComponentInParent<AIBrain>() ?? puppetEntity.GetComponentInChildren<AIBrain>(true);
+            brain = puppet.GetComponentInParent<AIBrain>() ?? puppet.GetComponentInChildren<AIBrain>(true);
         }
         // Brain health is preferred, then Enemy_Health, then plain Health. Only the first one
         // found is healed.
@@ -79,9 +79,9 @@ public sealed partial class TimeStopPublicMod : MelonMod
         {
             return;
         }
-        puppetEntity ??= brain?.puppetMaster;
+        puppet ??= brain?.puppetMaster;
 
-        ApplyNpcHealing(marrowHealth, puppetEntity, brain, data.Duration, entity);
+        ApplyNpcHealing(marrowHealth, puppet, brain, data.Duration, entity);
     }
 
     /// <summary>
@@ -202,15 +202,15 @@ public sealed partial class TimeStopPublicMod : MelonMod
 
     internal static void ApplyBrainHealing(AIBrain brain, float amount, NetworkEntity entity)
     {
-        var pubHealth = brain?.behaviour?.health;
+        var health = brain?.behaviour?.health;
         var puppet = brain?.puppetMaster;
-        if (pubHealth == null || !brain.gameObject.activeInHierarchy || !float.IsFinite(pubHealth.maxHitPoints))
+        if (health == null || !brain.gameObject.activeInHierarchy || !float.IsFinite(health.maxHitPoints))
         {
             return;
         }
-        if (brain.isDead || pubHealth.cur_hp <= 0f || (puppet != null && puppet.isDead))
+        if (brain.isDead || health.cur_hp <= 0f || (puppet != null && puppet.isDead))
         {
-            pubHealth.Resurrect();
+            health.Resurrect();
             if (puppet != null && !puppet.isAlive)
             {
                 puppet.Resurrect();
@@ -223,11 +223,11 @@ public sealed partial class TimeStopPublicMod : MelonMod
         }
         // The torso and all four limbs receive the same amount, with the limbs measured against
         // maxAppendageHp.
-        pubHealth.cur_hp = HealingMath.FromHit(pubHealth.cur_hp, pubHealth.maxHitPoints, amount, 1f);
-        pubHealth.cur_arm_lf = HealingMath.FromHit(pubHealth.cur_arm_lf, pubHealth.maxAppendageHp, amount, 1f);
-        pubHealth.cur_arm_rt = HealingMath.FromHit(pubHealth.cur_arm_rt, pubHealth.maxAppendageHp, amount, 1f);
-        pubHealth.cur_leg_lf = HealingMath.FromHit(pubHealth.cur_leg_lf, pubHealth.maxAppendageHp, amount, 1f);
-        pubHealth.cur_leg_rt = HealingMath.FromHit(pubHealth.cur_leg_rt, pubHealth.maxAppendageHp, amount, 1f);
+        health.cur_hp = HealingMath.FromHit(health.cur_hp, health.maxHitPoints, amount, 1f);
+        health.cur_arm_lf = HealingMath.FromHit(health.cur_arm_lf, health.maxAppendageHp, amount, 1f);
+        health.cur_arm_rt = HealingMath.FromHit(health.cur_arm_rt, health.maxAppendageHp, amount, 1f);
+        health.cur_leg_lf = HealingMath.FromHit(health.cur_leg_lf, health.maxAppendageHp, amount, 1f);
+        health.cur_leg_rt = HealingMath.FromHit(health.cur_leg_rt, health.maxAppendageHp, amount, 1f);
     }
 
     internal static void ApplyEnemyHealing(Enemy_Health health, float amount)
@@ -266,10 +266,10 @@ public sealed partial class TimeStopPublicMod : MelonMod
         health.currDeathTime = 0f;
     }
 
-    private static Transform ResolveSpinCueHand(byte sender, bool left)
+    private static Transform ResolvePlayerHand(byte sender, bool left)
     {
-        // Right hands go through ResolvePlayerHand. A left hand comes from the local rig or the
-        // remote player's rig, and it is null when that player has no rig.
+        // Right hands go through the one-argument ResolvePlayerHand. A left hand comes from the
+        // local rig or the remote player's rig, and it is null when that player has no rig.
         if (!left)
         {
             return ResolvePlayerHand(sender);
@@ -373,7 +373,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
 
     internal void SetMassSpinHandGlow(byte sender, bool active)
     {
-        var hand = active ? ResolveSpinCueHand(sender, true) : null;
+        var hand = active ? ResolvePlayerHand(sender, true) : null;
         if (_massSpinHandHighlights.TryGetValue(sender, out var existing))
         {
             // An existing glow is kept only while it is still parented to the currently resolved
@@ -394,7 +394,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
             return;
         }
 
-        var resolvedHand = ResolveSpinCueHand(sender, true);
+        var resolvedHand = ResolvePlayerHand(sender, true);
         if (resolvedHand == null)
         {
             return;
@@ -520,7 +520,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
                 if (old.Prop?.Root == root && old.Left == left)
                 {
                     old.ExpiresAt = Time.realtimeSinceStartup + 3f;
-                    var refreshedHand = attached ? ResolveSpinCueHand(sender, left) : null;
+                    var refreshedHand = attached ? ResolvePlayerHand(sender, left) : null;
                     if (attached)
                     {
                         // The hand glow is rebuilt when the resolved hand changed or the halo was
@@ -553,7 +553,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
             return;
         }
 
-        var hand = attached ? ResolveSpinCueHand(sender, left) : null;
+        var hand = attached ? ResolvePlayerHand(sender, left) : null;
         var presentation = new NaosuPresentation
         {
             Left = left,

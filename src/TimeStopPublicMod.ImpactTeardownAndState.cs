@@ -289,7 +289,7 @@ namespace TimeStopPublic
         /// Tap times start 10 seconds back, so the first real tap is not measured against time
         /// zero.
         /// </summary>
-        private float _lastPublicSpinTap = -10f;
+        private float _lastPublicSpinRightTap = -10f;
         private float _lastPublicSpinLeftTap = -10f;
         private float _publicSpinArmedUntil = -1f;
 

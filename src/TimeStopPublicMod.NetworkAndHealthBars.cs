@@ -372,9 +372,9 @@ namespace TimeStopPublic
                     brain.behaviour.ResetAnimator();
                     brain.behaviour._isNavAgentStopped = false;
                     brain.behaviour.applyCachedMental = false;
-                    BehaviourBaseNav.MentalState motor = motion != null ? motion.Mental : BehaviourBaseNav.MentalState.Roam;
+                    BehaviourBaseNav.MentalState mental = motion != null ? motion.Mental : BehaviourBaseNav.MentalState.Roam;
                     // A recorded Rest state is turned into Roam so the revived NPC moves again.
-                    brain.behaviour.mentalState = motor == BehaviourBaseNav.MentalState.Rest ? BehaviourBaseNav.MentalState.Roam : motor;
+                    brain.behaviour.mentalState = mental == BehaviourBaseNav.MentalState.Rest ? BehaviourBaseNav.MentalState.Roam : mental;
                     brain.behaviour.cachedMentalState = brain.behaviour.mentalState;
                     brain.behaviour.EnableNav();
                 }

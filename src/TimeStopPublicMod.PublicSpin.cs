@@ -224,14 +224,14 @@ namespace TimeStopPublic
                 // A kinematic prop gets only the rotation, not velocities.
                 if (!_publicSpinPrimaryBody.isKinematic)
                 {
-                    Vector3 handMomentum = PublicSpinController == null
+                    Vector3 handVelocity = PublicSpinController == null
                         ? Vector3.zero
                         : PublicSpinController.GetRelativeVelocityInWorld();
                     // Spring toward the anchor on top of the hand's own velocity, capped at 14
                     // m/s. With a still hand, 0.5 m off gives 7 m/s and 2 m off gives 28, clamped
                     // to 14.
                     _publicSpinPrimaryBody.velocity = Vector3.ClampMagnitude(
-                        handMomentum + (desiredAnchor - _publicSpinPrimaryBody.position) * 14f,
+                        handVelocity + (desiredAnchor - _publicSpinPrimaryBody.position) * 14f,
                         14f);
                     _publicSpinPrimaryBody.angularVelocity = axis * angularSpeed;
                 }
@@ -254,11 +254,11 @@ namespace TimeStopPublic
                 }
                 if (body == _publicSpinPrimaryBody)
                 {
-                    Vector3 handMomentum = PublicSpinController == null
+                    Vector3 handVelocity = PublicSpinController == null
                         ? Vector3.zero
                         : PublicSpinController.GetRelativeVelocityInWorld();
                     body.velocity = Vector3.ClampMagnitude(
-                        handMomentum + (desiredAnchor - body.position) * 14f,
+                        handVelocity + (desiredAnchor - body.position) * 14f,
                         14f);
                     body.angularVelocity = axis * angularSpeed;
                     body.MoveRotation(deltaRotation * body.rotation);
@@ -297,7 +297,7 @@ namespace TimeStopPublic
             Vector3 axis = PublicSpinHand == null
                 ? Vector3.forward
                 : PublicSpinHand.transform.forward.normalized;
-            Vector3 throwDir = PublicSpinController == null
+            Vector3 handVelocity = PublicSpinController == null
                 ? Vector3.zero
                 : PublicSpinController.GetRelativeVelocityInWorld();
             foreach (PublicSpinBodyState state in _publicSpinBodies)
@@ -361,7 +361,7 @@ namespace TimeStopPublic
                 // The hand's motion direction is used only when the hand moves at least 1 m/s,
                 // otherwise the hand's forward axis. The speed comes from the setting, not from
                 // the hand.
-                Vector3 releaseDir = throwDir.magnitude >= 1f ? throwDir.normalized : axis;
+                Vector3 releaseDir = handVelocity.magnitude >= 1f ? handVelocity.normalized : axis;
                 if (!_publicSpinPrimaryBody.isKinematic)
                 {
                     _publicSpinPrimaryBody.velocity = releaseDir * Mathf.Clamp(

@@ -597,9 +597,9 @@ namespace TimeStopPublic
 
         private void SetRemoteSuperPunchGlow(byte sender, bool active)
         {
-            // An existing glow is kept when its parent is the hand from ResolveSpinCueHand;
+            // An existing glow is kept when its parent is the hand from ResolvePlayerHand;
             // otherwise it is replaced. No glow is made for a sender without a rig.
-            Transform hand = active ? ResolveSpinCueHand(sender, false) : null;
+            Transform hand = active ? ResolvePlayerHand(sender, false) : null;
             if (_remoteSuperPunchGlows.TryGetValue(sender, out GameObject glow))
             {
                 if (active && glow != null && glow.transform.parent == hand) return;

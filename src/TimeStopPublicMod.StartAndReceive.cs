@@ -362,12 +362,12 @@ public sealed partial class TimeStopPublicMod : MelonMod
         if (data.Action is TimeStopPublicAction.SpinStartCue or TimeStopPublicAction.SpinFlyingCue or TimeStopPublicAction.SpinHomingCue)
         {
             Transform cueAnchor = data.Action == TimeStopPublicAction.SpinStartCue
-                ? ResolveSpinCueHand(sender, data.MoveDuration > 0.5f)
+                ? ResolvePlayerHand(sender, data.MoveDuration > 0.5f)
                 : FindNearestSpinSoundBody(data.Center)?.transform;
             PlaySpinCue(data.Action, data.Center, cueAnchor);
             if (data.Action == TimeStopPublicAction.SpinHomingCue)
             {
-                var playerHand = ResolveSpinCueHand(sender, data.MoveDuration > 0.5f);
+                var playerHand = ResolvePlayerHand(sender, data.MoveDuration > 0.5f);
                 if (playerHand != null && playerHand != cueAnchor)
                 {
                     PlaySpinCue(data.Action, playerHand.position, playerHand);
@@ -640,10 +640,10 @@ public sealed partial class TimeStopPublicMod : MelonMod
 
     private void ResetPublicSpinTapSequence()
     {
-        _publicSpinTapCount = _publicSpinLeftTapCount = 0;
+        _publicSpinRightTapCount = _publicSpinLeftTapCount = 0;
         // Setting the last taps to -10 puts them far outside any tap window, so the next tap
         // starts a new sequence.
-        _lastPublicSpinTap = _lastPublicSpinLeftTap = -10f;
+        _lastPublicSpinRightTap = _lastPublicSpinLeftTap = -10f;
     }
 
     /// <summary>
@@ -651,7 +651,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
     /// </summary>
     private bool RegisterPublicSpinTap(bool left) => left
         ? SpinTapInput.Register(ref _publicSpinLeftTapCount, ref _lastPublicSpinLeftTap, Time.realtimeSinceStartup, PublicSpinTapWindow)
-        : SpinTapInput.Register(ref _publicSpinTapCount, ref _lastPublicSpinTap, Time.realtimeSinceStartup, PublicSpinTapWindow);
+        : SpinTapInput.Register(ref _publicSpinRightTapCount, ref _lastPublicSpinRightTap, Time.realtimeSinceStartup, PublicSpinTapWindow);
 
     private void ArmPublicSpin(bool left)
     {

@@ -30,8 +30,8 @@ public sealed partial class TimeStopPublicMod : MelonMod
     private MelonPreferences_Entry<bool> _playerHealthBarsEnabled;
     private float _nextHealthBarSample;
     private Font _healthBarFont;
-    private AudioClip _compatCounterSound;
-    private AudioClip _compatDashSound;
+    private AudioClip _counterSound;
+    private AudioClip _dashSound;
     private AudioClip _healingSound;
     private AudioClip _healReturnSound;
     private Vector3 _pendingPrivateVelocity;
@@ -79,7 +79,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
     private MelonPreferences_Entry<float> _publicSpinThrowSpeed;
     private MelonPreferences_Entry<float> _publicSpinNpcThrowSpeed;
     private LocalSpinState _localSpin;
-    private int _publicSpinTapCount;
+    private int _publicSpinRightTapCount;
     private int _publicSpinLeftTapCount;
     private bool _publicSpinLeft;
     private bool _publicSpinArmed;
@@ -185,18 +185,18 @@ public sealed partial class TimeStopPublicMod : MelonMod
                 collider.enabled = false;
         }
         // Child rigidbodies and MarrowEntity bodies are merged; the set removes duplicates.
-        var usedJointBodies = new HashSet<Rigidbody>(aura.GetComponentsInChildren<Rigidbody>(true));
+        var followedBodies = new HashSet<Rigidbody>(aura.GetComponentsInChildren<Rigidbody>(true));
         var entity = aura.GetComponent<MarrowEntity>();
         if (entity?.Bodies != null)
         {
             foreach (var body in entity.Bodies)
             {
                 if (body != null && body.HasRigidbody && body._rigidbody != null)
-                    usedJointBodies.Add(body._rigidbody);
+                    followedBodies.Add(body._rigidbody);
             }
         }
         var follows = new List<AuraBodyFollow>();
-        foreach (var body in usedJointBodies)
+        foreach (var body in followedBodies)
         {
             if (body == null)
                 continue;
@@ -462,8 +462,8 @@ public sealed partial class TimeStopPublicMod : MelonMod
 
     internal void SetHealHands(byte sender, bool active)
     {
-        var left = active ? ResolveSpinCueHand(sender, true) : null;
-        var right = active ? ResolveSpinCueHand(sender, false) : null;
+        var left = active ? ResolvePlayerHand(sender, true) : null;
+        var right = active ? ResolvePlayerHand(sender, false) : null;
         if (_healHands.TryGetValue(sender, out var state))
         {
             // The same hands with live halos only refresh the 3 s lifetime. Any change rebuilds
@@ -486,9 +486,9 @@ public sealed partial class TimeStopPublicMod : MelonMod
             Left = left,
             Right = right
         };
-        foreach (bool header in new[] { true, false })
+        foreach (bool leftHand in new[] { true, false })
         {
-            var hand = ResolveSpinCueHand(sender, header);
+            var hand = ResolvePlayerHand(sender, leftHand);
             if (hand == null)
                 continue;
             state.Highlights.Add(CreateNaosuHighlight(hand.gameObject));
