@@ -182,8 +182,7 @@ namespace TimeStopPublic
         {
             if (!NetworkInfo.HasServer || body == null) return true;
             MarrowEntity marrowEntity = body.GetComponentInParent<MarrowEntity>();
-            NetworkEntity entity;
-            if (marrowEntity == null || !IMarrowEntityExtender.Cache.TryGet(marrowEntity, out entity)
+            if (marrowEntity == null || !IMarrowEntityExtender.Cache.TryGet(marrowEntity, out NetworkEntity entity)
                 || entity == null || !entity.IsRegistered || entity.GetExtender<NetworkProp>() == null)
                 return true;
             // False only for a registered networked prop owned by another player. Without a

@@ -505,7 +505,7 @@ namespace TimeStopPublic
             _scheduledSuperPunch = null;
             // Stop 253 belongs to the punch, and all frozen state is released before the teleport
             // and launch so that the rig's bodies can move.
-            _stops.Remove((byte)253);
+            _stops.Remove(253);
             RestoreAll();
 
             Vector3 direction = Vector3.ProjectOnPlane(punch.Direction, Vector3.up).normalized;

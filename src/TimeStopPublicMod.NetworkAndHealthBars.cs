@@ -55,24 +55,21 @@ namespace TimeStopPublic
 
         private static void DespawnNaosuAura(GameObject aura)
         {
-            Poolee poolee;
             // This reference check runs even when Unity already destroyed the aura, so the follow
             // lists and deadline are always dropped. The Unity null check below then stops the
             // rest of the teardown.
             if (aura is not null)
             {
-                List<AuraVisualFollow> visuals;
                 // Visuals outside the aura's hierarchy would stay active after the aura is
                 // detached or pooled, so they are hidden here. Children go with the aura.
-                if (AuraVisuals.TryGetValue(aura, out visuals))
+                if (AuraVisuals.TryGetValue(aura, out List<AuraVisualFollow> visuals))
                     foreach (AuraVisualFollow visual in visuals)
                         if (visual.Transform != null && aura != null && !visual.Transform.IsChildOf(aura.transform))
                             visual.Transform.gameObject.SetActive(false);
 
-                List<AuraBodyFollow> bodies;
                 // Followed bodies are handled like the visuals: only those outside the aura's
                 // hierarchy are deactivated.
-                if (AuraBodies.TryGetValue(aura, out bodies))
+                if (AuraBodies.TryGetValue(aura, out List<AuraBodyFollow> bodies))
                     foreach (AuraBodyFollow follow in bodies)
                         if (follow.Body != null && aura != null && follow.Body.transform != aura.transform && !follow.Body.transform.IsChildOf(aura.transform))
                             follow.Body.gameObject.SetActive(false);
@@ -101,7 +98,7 @@ namespace TimeStopPublic
 
             // This is the local path. A pooled aura goes back to its pool, and anything else is
             // destroyed.
-            poolee = aura.GetComponent<Poolee>();
+            Poolee poolee = aura.GetComponent<Poolee>();
             if (poolee != null)
                 poolee.Despawn();
             else
@@ -171,10 +168,9 @@ namespace TimeStopPublic
 
         private static void PublishNativeAuraPose(GameObject aura)
         {
-            NativeAura state;
             // Only the registered owner sends poses, and only while a server exists. Other clients
             // receive them.
-            if (!NativeAuras.TryGetValue(aura, out state) || state.Entity == null ||
+            if (!NativeAuras.TryGetValue(aura, out NativeAura state) || state.Entity == null ||
                 !state.Entity.IsRegistered || !state.Entity.IsOwner ||
                 !NetworkInfo.HasServer || Time.realtimeSinceStartup < state.NextPose)
                 return;
@@ -206,10 +202,9 @@ namespace TimeStopPublic
 
         private static bool DespawnNativeAura(GameObject aura)
         {
-            NativeAura state;
             // The entry is removed before the checks. On a false return the caller falls back to
             // the pool or Destroy, and nothing stale is left in NativeAuras.
-            if (!NativeAuras.Remove(aura, out state) || state.Entity == null ||
+            if (!NativeAuras.Remove(aura, out NativeAura state) || state.Entity == null ||
                 !state.Entity.IsRegistered || !NetworkInfo.HasServer)
                 return false;
             NetworkAssetSpawner.Despawn(new NetworkAssetSpawner.DespawnRequestInfo
@@ -335,9 +330,8 @@ namespace TimeStopPublic
                     LivingNpcSettings.ContainsKey(puppet.GetInstanceID()))
                     continue;
 
-                NetworkEntity entity;
                 // Puppets owned by another client are skipped. That client restores them.
-                if (PuppetMasterExtender.Cache.TryGet(puppet, out entity) && !entity.IsOwner)
+                if (PuppetMasterExtender.Cache.TryGet(puppet, out NetworkEntity entity) && !entity.IsOwner)
                     continue;
                 LivingNpcSettings[puppet.GetInstanceID()] = new LivingNpcMotion
                 {

@@ -337,7 +337,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
                 ?? BoneLib.Player.RigManager.GetComponentInChildren<Player_Health>(true);
             if (health == null || !float.IsFinite(health.max_Health) || health.max_Health <= 0f)
                 return;
-            bool dead = !((Health)health).alive || ((Health)health).curr_Health <= 0f || health.isInstaDying;
+            bool dead = !health.alive || health.curr_Health <= 0f || health.isInstaDying;
             // The timestamp is set after validation but before the dead check, so a deferred
             // revive also starts the throttle window.
             lastByChannel[sender] = now;
@@ -353,21 +353,21 @@ public sealed partial class TimeStopPublicMod : MelonMod
             }
             // Revival runs before the new health is computed from the current value.
             ReviveHealedLocalPlayer(health);
-            float before = ((Health)health).curr_Health;
-            ((Health)health).curr_Health = HealingMath.FromHit(
-                ((Health)health).curr_Health,
-                ((Health)health).max_Health,
-                strike ? data.Radius : ((Health)health).max_Health * data.Radius,
+            float before = health.curr_Health;
+            health.curr_Health = HealingMath.FromHit(
+                health.curr_Health,
+                health.max_Health,
+                strike ? data.Radius : health.max_Health * data.Radius,
                 1f);
             // The vignette material is reset only when health actually rose.
-            if (((Health)health).curr_Health > before)
+            if (health.curr_Health > before)
                 health.ResetVigMaterial();
             if (now >= _nextHealReceiptDiagnostic)
             {
                 _nextHealReceiptDiagnostic = now + 2f;
-                LoggerInstance.Msg($"Heal receiver HP: {before:0.##} -> {((Health)health).curr_Health:0.##} / {((Health)health).max_Health:0.##}.");
+                LoggerInstance.Msg($"Heal receiver HP: {before:0.##} -> {health.curr_Health:0.##} / {health.max_Health:0.##}.");
             }
-            if (((Health)health).curr_Health > before && !_loggedPlayerHealing)
+            if (health.curr_Health > before && !_loggedPlayerHealing)
             {
                 LoggerInstance.Msg("Heal receiver applied local player healing.");
                 _loggedPlayerHealing = true;
