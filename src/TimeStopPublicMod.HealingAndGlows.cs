@@ -592,7 +592,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
                 generation != presentation.AuraGeneration || root == null || !root.activeInHierarchy ||
                 Time.realtimeSinceStartup >= current.ExpiresAt)
             {
-                DespawnNaosuAura(spawned);
+                DespawnAbilityAura(spawned);
                 return;
             }
             // A null spawn leaves AuraSpawned unchanged, so a later update can try again once
@@ -748,7 +748,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
             RestoreNaosuHighlight(state.Prop);
             RestoreNaosuHighlight(state.Hand);
             DestroyNaosuHalo(state);
-            DespawnNaosuAura(state.Aura);
+            DespawnAbilityAura(state.Aura);
             _naosuGlows.Remove(sender);
         }
         // Iterates backwards so RemoveAt does not skip the next entry.
@@ -758,7 +758,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
             if (Time.realtimeSinceStartup >= state.ExpiresAt || state.Prop?.Root == null || !state.Prop.Root.activeInHierarchy)
             {
                 RestoreNaosuHighlight(state.Prop);
-                DespawnNaosuAura(state.Aura);
+                DespawnAbilityAura(state.Aura);
                 _naosuAuraTails.RemoveAt(i);
                 continue;
             }
@@ -776,13 +776,13 @@ public sealed partial class TimeStopPublicMod : MelonMod
             RestoreNaosuHighlight(state.Prop);
             RestoreNaosuHighlight(state.Hand);
             DestroyNaosuHalo(state);
-            DespawnNaosuAura(state.Aura);
+            DespawnAbilityAura(state.Aura);
         }
         _naosuGlows.Clear();
         foreach (var state in _naosuAuraTails)
         {
             RestoreNaosuHighlight(state.Prop);
-            DespawnNaosuAura(state.Aura);
+            DespawnAbilityAura(state.Aura);
         }
         _naosuAuraTails.Clear();
     }

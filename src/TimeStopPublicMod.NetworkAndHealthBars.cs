@@ -53,7 +53,7 @@ namespace TimeStopPublic
                 UnityEngine.Object.Destroy(state.HaloMaterial);
         }
 
-        private static void DespawnNaosuAura(GameObject aura)
+        private static void DespawnAbilityAura(GameObject aura)
         {
             // This reference check runs even when Unity already destroyed the aura, so the follow
             // lists and deadline are always dropped. The Unity null check below then stops the

@@ -128,7 +128,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
             if (state.Aura == aura)
                 state.Aura = null;
         }
-        DespawnNaosuAura(aura);
+        DespawnAbilityAura(aura);
     }
 
     internal static bool IsAbilityAura(GameObject root)
@@ -450,7 +450,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
                 || generation != state.SpawnGeneration || root == null || !root.activeInHierarchy
                 || Time.realtimeSinceStartup >= state.Expires)
             {
-                DespawnNaosuAura(spawned);
+                DespawnAbilityAura(spawned);
                 return;
             }
             state.Aura = spawned;
@@ -543,7 +543,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
         }
         foreach (int id in _expiredHealAuras)
         {
-            DespawnNaosuAura(_healAuras[id].Aura);
+            DespawnAbilityAura(_healAuras[id].Aura);
             _healAuras.Remove(id);
         }
         _expiredHealHands.Clear();
@@ -560,7 +560,7 @@ public sealed partial class TimeStopPublicMod : MelonMod
     {
         ClearDeferredHealing();
         foreach (var state in _healAuras.Values)
-            DespawnNaosuAura(state.Aura);
+            DespawnAbilityAura(state.Aura);
         _healAuras.Clear();
         foreach (var state in _healHands.Values)
             RestoreHealHands(state);
